@@ -1,0 +1,86 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.IO;
+
+namespace LorleVia
+{
+    public static class UIHelper
+    {
+        /// <summary>
+        /// Depth-first search that returns the first match, including parent itself. It descends
+        /// only through children that are themselves T, so other children and everything below them
+        /// are never visited.
+        /// </summary>
+        public static T FindChild<T>(this DependencyObject parent, Func<T, bool> predicate) where T : DependencyObject
+        {
+            if (parent == null)
+                return null;
+            if (parent is T && predicate((T)parent))
+                return (T)parent;
+
+            int count = VisualTreeHelper.GetChildrenCount(parent);
+            for (int i = 0; i < count; i++)
+            {
+                DependencyObject child = VisualTreeHelper.GetChild(parent, i);
+                var dependency = child as T;
+                if (dependency != null)
+                {
+                    var d = FindChild((DependencyObject)dependency, predicate);
+                    if (d != null)
+                        return d;
+                }
+            }
+
+            return null;
+        }
+
+        public static Window GetParentWindow(this UserControl control)
+        {
+            DependencyObject p = control.Parent;
+            // Stops at the first ancestor whose direct base class is Window, such as a window
+            // class derived straight from Window.
+            do
+            {
+                // The control's immediate parent is never tested itself; the first candidate is
+                // its parent's parent.
+                p = LogicalTreeHelper.GetParent(p);
+            } while (p.GetType().BaseType != typeof(Window));
+            
+            return p as Window;
+        }
+
+        /// <summary>
+        /// The box's current text is the starting folder, and the text changes only when the user
+        /// confirms with OK.
+        /// </summary>
+        public static void GetFolder(TextBox targetBox)
+        {
+            string output;
+            var result = GetFolder(targetBox.Text, out output);
+            if (result == System.Windows.Forms.DialogResult.OK)
+                targetBox.Text = output;
+        }
+        
+        public static System.Windows.Forms.DialogResult GetFolder(string defaultLocation, out string output)
+        {
+            var dlg = new System.Windows.Forms.FolderBrowserDialog();
+            try
+            {
+                // Only a non-empty path to an existing folder is preselected; otherwise the dialog
+                // opens at its default location.
+                if (!String.IsNullOrEmpty(defaultLocation) && Directory.Exists(defaultLocation))
+                    dlg.SelectedPath = defaultLocation;
+            }
+            catch { } //The message about incorrect parameter may be shown.
+            var result = dlg.ShowDialog();
+            // On Cancel or any other result, output is null.
+            if (result == System.Windows.Forms.DialogResult.OK)
+                output = dlg.SelectedPath;
+            else
+                output = null;
+            return result;
+        }
+    }
+}

@@ -128,7 +128,7 @@ namespace TelmeLin.Proxy.Extension
               (ulong)tcpPacket.PayloadData.Length,
               tcpPacket.PayloadData,
               (ulong)tcpPacket.PayloadData.Length,              
-              tcpPacket.Syn,              
+              tcpPacket.Synchronize,              
               ipPacket.SourceAddress.Address,
               ipPacket.DestinationAddress.Address,
               tcpPacket.SourcePort,

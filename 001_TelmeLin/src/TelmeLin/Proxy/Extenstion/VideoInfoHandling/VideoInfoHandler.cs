@@ -144,7 +144,14 @@ namespace TelmeLin.Proxy.Extenstion.VideoInfoHandling
             }
             index = index > 0 && index < numOfBytesRead ? index + dataEndDelimiterArray.Length : 0;
             string receivedHeaders = Encoding.ASCII.GetString(receivedData, 0, index);
-            return null;
+            StringDictionary headers = new StringDictionary();
+            foreach (string header in receivedHeaders.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int colon = header.IndexOf(':');
+                if (colon > 0)
+                    headers[header.Substring(0, colon).Trim()] = header.Substring(colon + 1).Trim();
+            }
+            return DecodeReceivedStream(new MemoryStream(receivedData, index, numOfBytesRead - index), headers);
         }
 
         internal Stream DecodeReceivedStream(Stream srcStream, StringDictionary receivedHeaders)

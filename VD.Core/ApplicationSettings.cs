@@ -95,6 +95,8 @@ namespace VD.Core
         [DataMember] public DateTime ScheduledDownloadsFrom { get; set; }
         /// <summary>The time of day until which scheduled downloads run.</summary>
         [DataMember] public DateTime ScheduledDownloadsTo { get; set; }
+        /// <summary>The root of the disc drive that burning tasks write to.</summary>
+        [DataMember] public string BurnerDrive { get; set; }
 
         /// <summary>
         /// The integration options by their type's short name; only their settings are kept.
@@ -129,6 +131,7 @@ namespace VD.Core
             ScheduledDownloadsFrom = new DateTime(2000, 1, 1, 1, 0, 0);
             ScheduledDownloadsTo = new DateTime(2000, 1, 1, 7, 0, 0);
             IntegrationOptions = new Dictionary<string, CommonIntegrationOption>();
+            BurnerDrive = DriveInfo.GetDrives().Where(drive => drive.DriveType == DriveType.CDRom).Select(drive => drive.RootDirectory.FullName).FirstOrDefault() ?? string.Empty;
         }
 
         [OnDeserializing]

@@ -22,6 +22,8 @@ namespace SiteStandIn
                 return Product(request, path);
             if (host.EndsWith("youtube.com"))
                 return YouTube(request, host, path);
+            if (OtherSites.TryGetValue(host, out string site))
+                return OtherSite(host, site, path);
             if (path == "/" && request.Method == "GET")
                 return Response.Text("Site stand-in");
             return NotFound();
@@ -54,6 +56,27 @@ namespace SiteStandIn
                     return Response.Text("Site stand-in");
             }
             return NotFound();
+        }
+
+        /// <summary>The three other video sites, by host.</summary>
+        public static readonly Dictionary<string, string> OtherSites = new()
+        {
+            { "www.dailymotion.com", "dailymotion" }, { "video.google.com", "google" }, { "video.yahoo.com", "yahoo" }
+        };
+
+        /// <summary>A video page (/video/ID) with og:title and og:video, and the video (/media/ID.flv).</summary>
+        private static Response OtherSite(string host, string site, string path)
+        {
+            Video video = Catalogue.Find(path.Split('/')[^1].Replace(".flv", ""));
+            if (video == null || video.Site != site)
+                return NotFound();
+            if (path.StartsWith("/media/"))
+                return new Response { ContentType = "video/x-flv", Body = Catalogue.VideoBytes };
+            if (!path.StartsWith("/video/"))
+                return NotFound();
+            return Response.Text($"<html><head><title>{WebUtility.HtmlEncode(video.Title)}</title>"
+                + $"<meta property=\"og:title\" content=\"{WebUtility.HtmlEncode(video.Title)}\"/>"
+                + $"<meta property=\"og:video\" content=\"http://{host}/media/{video.Id}.flv\"/></head><body></body></html>", "text/html; charset=utf-8");
         }
 
         private Response YouTube(Request request, string host, string path)

@@ -97,6 +97,8 @@ namespace VD.Core
         [DataMember] public DateTime ScheduledDownloadsTo { get; set; }
         /// <summary>The root of the disc drive that burning tasks write to.</summary>
         [DataMember] public string BurnerDrive { get; set; }
+        /// <summary>When updates were last looked for.</summary>
+        [DataMember] public DateTime LastUpdateCheck { get; set; }
 
         /// <summary>
         /// The integration options by their type's short name; only their settings are kept.
@@ -107,7 +109,18 @@ namespace VD.Core
         private Dictionary<string, Dictionary<string, string>> IntegrationSettings
         {
             get { return IntegrationOptions.ToDictionary(option => option.Key, option => option.Value.ItegrationSettings); }
-            set { IntegrationOptions = value.ToDictionary(option => option.Key, option => new CommonIntegrationOption(option.Value)); }
+            set { IntegrationOptions = value.ToDictionary(option => option.Key, option => CreateOption(option.Key, option.Value)); }
+        }
+
+        /// <summary>
+        /// The option of the type that the key names, in VD.Core.Integration.
+        /// </summary>
+        private static CommonIntegrationOption CreateOption(string name, Dictionary<string, string> settings)
+        {
+            Type type = typeof(CommonIntegrationOption).Assembly.GetType(typeof(CommonIntegrationOption).Namespace + "." + name);
+            if (type == null || !typeof(CommonIntegrationOption).IsAssignableFrom(type))
+                type = typeof(CommonIntegrationOption);
+            return (CommonIntegrationOption)Activator.CreateInstance(type, settings);
         }
         #endregion
 

@@ -1,11 +1,8 @@
-using System;
-
 namespace VD.Core
 {
     /// <summary>
     /// An address of a resource and the type of the provider that reads it.
     /// </summary>
-    [Serializable]
     public class ResourceLocation
     {
         public ResourceLocation()

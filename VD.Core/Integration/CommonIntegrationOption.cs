@@ -27,5 +27,26 @@ namespace VD.Core.Integration
         }
 
         public Dictionary<string, string> ItegrationSettings { get; private set; }
+
+        protected string Setting(string name)
+        {
+            string value;
+            return ItegrationSettings.TryGetValue(name, out value) ? value : null;
+        }
+
+        /// <summary>
+        /// Posts the form; a site that refuses it, or can't be reached, gives TelmeLinException.
+        /// </summary>
+        protected static string Post(string url, string form)
+        {
+            try
+            {
+                return ProtocolProviderFactory.GetProvider(url).PostData(new ResourceLocation(url), form);
+            }
+            catch (System.Net.WebException ex)
+            {
+                throw new TelmeLinException(new System.Uri(url).Host + " refused the request: " + ex.Message, ex);
+            }
+        }
     }
 }

@@ -55,10 +55,9 @@ namespace LorleVia
             // branch, not this one.
             if (chkMergeFiles.IsChecked == false)
             {
-                // Only the links box is tested here, although the message shown below asks for an
-                // output directory; an empty txtDirectory falls through to the Directory.Exists
-                // test instead.
-                if (!string.IsNullOrEmpty(txt.Text))
+                // The output directory is tested first, as in the merge branch; the message shown
+                // below asks for it.
+                if (!string.IsNullOrEmpty(txtDirectory.Text))
                 {
                     if (System.IO.Directory.Exists(txtDirectory.Text))
                     {
@@ -206,6 +205,26 @@ namespace LorleVia
         {
             logger.Trace("btnCancel_Click");
             this.Close();
+        }
+
+        /// <summary>
+        /// Adds the video links of the playlist to the links box.
+        /// </summary>
+        private void AddPlaylist_Click(object sender, RoutedEventArgs e)
+        {
+            logger.Trace("AddPlaylist_Click");
+            try
+            {
+                foreach (string link in VD.Core.Video.Search.VideoSearchManager.GetPlaylistLinks(Playlist.Text))
+                {
+                    txt.Text += (txt.Text.Length == 0 || txt.Text.EndsWith("\n") ? string.Empty : Environment.NewLine) + link;
+                }
+            }
+            catch (Exception exc)
+            {
+                logger.DebugException("AddPlaylist_Click", exc);
+                System.Windows.MessageBox.Show(exc.Message, WPFLocalization.LocExtension.GetString("ApplicationName"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
+            }
         }
 
         private void btnMergeFile_Click(object sender, RoutedEventArgs e)

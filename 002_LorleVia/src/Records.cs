@@ -21,7 +21,7 @@ namespace LorleVia
     [ValueConversion(typeof(MovieInfo), typeof(RenderTargetBitmap))]
     class MovieInfoIconConverter : MarkupExtension, IValueConverter
     {
-        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {

@@ -38,13 +38,12 @@ namespace LorleVia
 
         public static Window GetParentWindow(this UserControl control)
         {
-            DependencyObject p = control.Parent;
+            DependencyObject p = control;
             // Stops at the first ancestor whose direct base class is Window, such as a window
             // class derived straight from Window.
             do
             {
-                // The control's immediate parent is never tested itself; the first candidate is
-                // its parent's parent.
+                // The control's immediate parent is the first candidate.
                 p = LogicalTreeHelper.GetParent(p);
             } while (p.GetType().BaseType != typeof(Window));
             

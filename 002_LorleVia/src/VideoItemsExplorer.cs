@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Media;
-using LorleVia.Connectivity;
 using System.Windows.Input;
 using VD.Core.ErrorManagement;
 using VD.Core.VideoConversion;

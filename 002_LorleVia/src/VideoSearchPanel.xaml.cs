@@ -189,9 +189,9 @@ namespace LorleVia
             else
             {
                 videoSearchThread = new Thread(Search);
-                // The stored parameters are changed in place, so each request moves on by 21: 0,
-                // then 21, then 42.
-                LastSearchParameters.SearchStartIndex +=  DEFAULT_PAGESIZE + 1;
+                // The stored parameters are changed in place, so each request moves on by a page:
+                // 0, then 20, then 40.
+                LastSearchParameters.SearchStartIndex +=  DEFAULT_PAGESIZE;
                 videoSearchThread.Start(LastSearchParameters);
             }
         }
@@ -551,7 +551,7 @@ namespace LorleVia
             // Checked fires during InitializeComponent, before itemsExplorer is created, hence the
             // null check.
             if (this.itemsExplorer != null)
-                this.itemsExplorer.DisplayMode = rbThumbnailsMode.IsChecked == true ? LorleVia.VideoItemsExplorer.ExplorerMode.Thumbnails : VideoItemsExplorer.ExplorerMode.Grid;
+                this.itemsExplorer.DisplayMode = rbThumbnailsMode.IsChecked == true ? LorleVia.VideoItemsExplorer.ExplorerMode.Thumbnail : VideoItemsExplorer.ExplorerMode.Grid;
         }
 
         #endregion

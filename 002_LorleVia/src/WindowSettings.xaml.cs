@@ -1062,6 +1062,27 @@ namespace LorleVia
             }
         }
 
+        /// <summary>
+        /// Signs the integration option of the template in with the login and password shown.
+        /// </summary>
+        private void IntegrationSignIn_Click(object sender, Windows.RoutedEventArgs e)
+        {
+            Button button = (Button)sender;
+            string password = ((Panel)button.Parent).Children.OfType<PasswordBox>().First().Password;
+            try
+            {
+                if (button.DataContext is YouTubeIntegrationOption)
+                    ((YouTubeIntegrationOption)button.DataContext).SignIn(password);
+                else
+                    ((FacebookIntegrationOption)button.DataContext).SignIn(password);
+                MessageBox.Show(LocExtension.GetString("SignedIn"), LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (TelmeLinException ex)
+            {
+                MessageBox.Show(ex.Message, LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            }
+        }
+
         private void FillIntegrationOptions()
         {
             InitYouTubeIntegrationOption();

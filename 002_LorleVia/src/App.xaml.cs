@@ -1,0 +1,11 @@
+namespace LorleVia
+{
+    using System.Windows;
+
+    /// <summary>
+    /// The program.
+    /// </summary>
+    public partial class App : Application
+    {
+    }
+}

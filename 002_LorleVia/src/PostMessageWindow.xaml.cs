@@ -1,0 +1,45 @@
+namespace LorleVia
+{
+    using System.Windows;
+    using NLog;
+
+    /// <summary>
+    /// Asks the caption and the text of a message to publish; Cancel leaves both empty, so nothing
+    /// is published.
+    /// </summary>
+    public partial class PostMessageWindow : Window
+    {
+        private static Logger logger = LogManager.GetCurrentClassLogger();
+
+        public PostMessageWindow()
+        {
+            logger.Trace("Init PostMessageWindow");
+            InitializeComponent();
+        }
+
+        public string MessageCaption
+        {
+            get { return txtCaption.Text; }
+            set { txtCaption.Text = value; }
+        }
+
+        public string MessageText
+        {
+            get { return txtMessage.Text; }
+            set { txtMessage.Text = value; }
+        }
+
+        private void btnOk_Click(object sender, RoutedEventArgs e)
+        {
+            logger.Trace("btnOk_Click");
+            Close();
+        }
+
+        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        {
+            logger.Trace("btnCancel_Click");
+            MessageCaption = MessageText = string.Empty;
+            Close();
+        }
+    }
+}

@@ -80,6 +80,11 @@ namespace TelmeLin.Tests.Core
             Assert.EndsWith("itag=35", downloader.GetVideoStream("http://www.youtube.com/watch?v=cats01", 2).URL);
             Assert.Throws<VideoServerException>(() => downloader.GetVideoTitle("http://www.youtube.com/watch?v=nosuch"));
             Assert.Null("http://www.example.com/watch?v=cats01".GetHandlerByURL());
+
+            DownloadTask refused = Manager.AddDownloadTask("http://www.youtube.com/watch?v=nosuch", Path.Combine(TestSetup.NewFolder(), "x.flv"), 2, AsDownloaded);
+            WaitFor(() => refused.Status == Task.TaskStatus.Error);
+            Assert.IsType<VideoServerException>(refused.LastError);
+            Assert.Null(refused.ResultFile);
         }
 
         [Fact]

@@ -1,8 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Runtime.CompilerServices;
 using SiteStandIn;
-using VD.Core;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -33,13 +33,10 @@ namespace TelmeLin.Tests
             return server;
         }
 
-        /// <summary>Points the settings' proxy at the stand-in web.</summary>
+        /// <summary>Points the system's proxy at the stand-in web, as the README does.</summary>
         public static void UseStandIn()
         {
-            ApplicationSettings settings = ApplicationSettings.Instance;
-            settings.HttpProxyUse = true;
-            settings.HttpProxy = "127.0.0.1";
-            settings.HttpPort = Server.Port.ToString();
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", Server.Port);
         }
 
         /// <summary>A new folder under the tests' root.</summary>

@@ -1,10 +1,12 @@
 using System.Net;
 using NLog;
+using VD.Core.Protocols;
 
 namespace VD.Core.LicensingManagement
 {
     /// <summary>
-    /// Asks the licence server whether it accepts a licence key.
+    /// Asks the licence server whether it accepts a licence key. Until it does, the edition is Free,
+    /// so the server is reached through the system's proxy, never the settings' one.
     /// </summary>
     public class LicenseServerClient
     {
@@ -22,7 +24,7 @@ namespace VD.Core.LicensingManagement
             string answer;
             try
             {
-                answer = ProtocolProviderFactory.GetProvider(VALIDATION_URL).PostData(new ResourceLocation(VALIDATION_URL), "key=" + WebUtility.UrlEncode(key ?? string.Empty));
+                answer = new HttpProtocolProvider(null).PostData(new ResourceLocation(VALIDATION_URL), "key=" + WebUtility.UrlEncode(key ?? string.Empty));
             }
             catch (WebException ex)
             {

@@ -16,7 +16,7 @@ namespace VD.Core.Protocols
         public string ProxyPassword { get; set; }
 
         /// <summary>
-        /// The proxy of the application's settings.
+        /// The proxy of the application's settings, used only while the licence allows it.
         /// </summary>
         public static HttpFtpProtocolParametersSettingsProxy FromSettings()
         {
@@ -25,7 +25,7 @@ namespace VD.Core.Protocols
             int.TryParse(settings.HttpPort, out port);
             return new HttpFtpProtocolParametersSettingsProxy()
             {
-                UseProxy = settings.HttpProxyUse,
+                UseProxy = settings.HttpProxyUse && FunctionalityManagementCore.Instance.CheckAvailability(FunctionalityManagementCore.LimitedFunctions.Proxy, false),
                 ProxyAddress = settings.HttpProxy,
                 ProxyPort = port,
                 ProxyUserName = settings.ProxyUser,

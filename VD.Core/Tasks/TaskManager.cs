@@ -224,12 +224,13 @@ namespace VD.Core.Tasks
         }
 
         /// <summary>
-        /// True when the scheduler lets downloads run now.
+        /// True when the scheduler lets downloads run now; it holds nothing while the licence
+        /// does not allow it.
         /// </summary>
         private static bool InScheduledHours(DateTime now)
         {
             ApplicationSettings settings = ApplicationSettings.Instance;
-            if (!settings.SchedulerEnabled)
+            if (!settings.SchedulerEnabled || !FunctionalityManagementCore.Instance.CheckAvailability(FunctionalityManagementCore.LimitedFunctions.Scheduler, false))
                 return true;
             bool weekend = now.DayOfWeek == DayOfWeek.Saturday || now.DayOfWeek == DayOfWeek.Sunday;
             if (weekend ? !settings.WeekendsDownloads : !settings.WeekdaysDownloads)

@@ -169,7 +169,7 @@ namespace TelmeLin.Tests.Core
         }
 
         [Fact]
-        public void SchedulerHoldsDownloadsOutsideItsHoursUnlessIgnored()
+        public void InFreeAStoredScheduleHoldsNothing()
         {
             ApplicationSettings settings = ApplicationSettings.Instance;
             settings.SchedulerEnabled = settings.ScheduleEnableTimeLimits = true;
@@ -178,9 +178,7 @@ namespace TelmeLin.Tests.Core
             try
             {
                 DownloadTask task = Manager.AddDownloadTask("http://www.youtube.com/watch?v=cook01", Path.Combine(TestSetup.NewFolder(), "cook.flv"), 0, AsDownloaded);
-                Assert.Equal(Task.TaskStatus.Suspended, task.Status);
-
-                task.IgnoreSchedule = true;
+                Assert.NotEqual(Task.TaskStatus.Suspended, task.Status);
                 WaitFor(() => task.Status == Task.TaskStatus.Completed);
             }
             finally

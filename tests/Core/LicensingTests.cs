@@ -27,8 +27,7 @@ namespace TelmeLin.Tests.Core
         [Fact]
         public void UnreachableLicenceServerGivesTelmeLinException()
         {
-            TestSetup.UseStandIn();
-            ApplicationSettings.Instance.HttpPort = "1";
+            System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("127.0.0.1", 1);
             try
             {
                 Assert.Throws<TelmeLinException>(() => Core.ValidateLicense("AAAA-BBBB-CCCC-DDDD"));

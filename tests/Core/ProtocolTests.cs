@@ -10,35 +10,40 @@ namespace TelmeLin.Tests.Core
     {
         const string Eula = "http://product.example/files/EULA.txt";
 
+        static int DeadPort()
+        {
+            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
         [Fact]
-        public void DataIsReadThroughTheSettingsProxyOnlyWhenItIsUsed()
+        public void InFreeTheSettingsProxyIsNotUsed()
         {
             TestSetup.UseStandIn();
-            Assert.Contains("LICENSE AGREEMENT", ProtocolProviderFactory.GetProvider(Eula).GetData(new ResourceLocation(Eula)));
-
-            int asked = TestSetup.Server.Requests.Count;
-            ApplicationSettings.Instance.HttpProxyUse = false;
+            ApplicationSettings settings = ApplicationSettings.Instance;
+            settings.HttpProxyUse = true;
+            settings.HttpProxy = "127.0.0.1";
+            settings.HttpPort = DeadPort().ToString();
             try
             {
-                Assert.Throws<WebException>(() => ProtocolProviderFactory.GetProvider(Eula).GetData(new ResourceLocation(Eula)));
+                Assert.Equal(FunctionalityManagementCore.ApplicationVersion.Free, FunctionalityManagementCore.Instance.Version);
+                Assert.Contains("LICENSE AGREEMENT", ProtocolProviderFactory.GetProvider(Eula).GetData(new ResourceLocation(Eula)));
             }
             finally
             {
-                TestSetup.UseStandIn();
+                settings.HttpProxyUse = false;
             }
-            Assert.Equal(asked, TestSetup.Server.Requests.Count);
         }
 
         [Fact]
         public void ProxyTestTellsWhetherTheProxyAnswers()
         {
-            var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int deadPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
+            TestSetup.UseStandIn();
             Assert.True(new HttpTestProtocolProvider(new HttpFtpProtocolParametersSettingsProxy { UseProxy = true, ProxyAddress = "127.0.0.1", ProxyPort = TestSetup.Server.Port }).TestProxy());
-            Assert.False(new HttpTestProtocolProvider(new HttpFtpProtocolParametersSettingsProxy { UseProxy = true, ProxyAddress = "127.0.0.1", ProxyPort = deadPort }).TestProxy());
+            Assert.False(new HttpTestProtocolProvider(new HttpFtpProtocolParametersSettingsProxy { UseProxy = true, ProxyAddress = "127.0.0.1", ProxyPort = DeadPort() }).TestProxy());
         }
     }
 }

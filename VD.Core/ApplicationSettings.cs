@@ -63,7 +63,7 @@ namespace VD.Core
         /// </summary>
         public static string DataFolder
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TelmeLin"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "TelmeLin"); }
         }
 
         #region Settings

@@ -91,7 +91,7 @@ namespace VD.Core
 
         private static string MachineFolder
         {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TelmeLin"); }
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.Create), "TelmeLin"); }
         }
 
         private string LicenseFile

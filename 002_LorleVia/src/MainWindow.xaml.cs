@@ -49,6 +49,9 @@ namespace LorleVia
             searchPanel.Download += Panel_Download;
             searchPanel.Play += Panel_Browse;
             searchPanel.Browse += Panel_Browse;
+            downloadPanel.ActivityChange += Panel_ActivityChange;
+            browserPanel.ActivityChange += Panel_ActivityChange;
+            searchPanel.ActivityChange += Panel_ActivityChange;
 
             if (FunctionalityManagementCore.Instance.CheckAvailability(FunctionalityManagementCore.LimitedFunctions.RssDownload, false))
             {
@@ -82,6 +85,20 @@ namespace LorleVia
             logger.Trace("Panel_Browse");
             tabs.SelectedItem = tabBrowser;
             browserPanel.NavigateBrowser(e.Url);
+        }
+
+        /// <summary>
+        /// A busy panel's tab header is shown in bold; the download panel tells it from worker threads.
+        /// </summary>
+        private void Panel_ActivityChange(object sender, EventArgs e)
+        {
+            logger.Trace("Panel_ActivityChange");
+            Dispatcher.BeginInvoke((ThreadStart)delegate
+            {
+                hdrDownload.FontWeight = downloadPanel.IsActive ? FontWeights.Bold : FontWeights.Normal;
+                hdrBrowser.FontWeight = browserPanel.IsActive ? FontWeights.Bold : FontWeights.Normal;
+                hdrSearch.FontWeight = searchPanel.IsActive ? FontWeights.Bold : FontWeights.Normal;
+            });
         }
 
         private void tabs_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -4,8 +4,8 @@ namespace LorleVia
     using NLog;
 
     /// <summary>
-    /// Asks the caption and the text of a message to publish; Cancel leaves both empty, so nothing
-    /// is published.
+    /// Asks the caption and the text of a message to publish; closed other than by OK, it leaves
+    /// both empty, so nothing is published.
     /// </summary>
     public partial class PostMessageWindow : Window
     {
@@ -32,14 +32,15 @@ namespace LorleVia
         private void btnOk_Click(object sender, RoutedEventArgs e)
         {
             logger.Trace("btnOk_Click");
-            Close();
+            DialogResult = true;
         }
 
-        private void btnCancel_Click(object sender, RoutedEventArgs e)
+        protected override void OnClosed(System.EventArgs e)
         {
-            logger.Trace("btnCancel_Click");
-            MessageCaption = MessageText = string.Empty;
-            Close();
+            logger.Trace("OnClosed");
+            if (DialogResult != true)
+                MessageCaption = MessageText = string.Empty;
+            base.OnClosed(e);
         }
     }
 }

@@ -76,8 +76,8 @@ namespace LorleVia
                 if (this._autoToolTip == null)
                 {
                     // Slider keeps its thumb tooltip in a private field, so it is read by
-                    // reflection and cached. If the field is absent or still null, Content
-                    // assignments above will throw.
+                    // reflection and cached. Slider creates it when a drag starts, as long as
+                    // AutoToolTipPlacement is set.
                     FieldInfo fieldInfo = typeof(Slider).GetField("_autoToolTip", BindingFlags.Instance | BindingFlags.NonPublic);
                     this._autoToolTip = fieldInfo.GetValue(this) as ToolTip;
                 }

@@ -368,10 +368,11 @@ namespace LorleVia
                     throw new TelmeLinException("InvalidMaxCacheFolderSize");
                 }
                 
-                // Settings are saved before profiles, and the window closes only after both
-                // succeed. Any exception thrown earlier in this method keeps the window open.
+                // Settings are saved before profiles and feeds, and the window closes only after
+                // all succeed. Any exception thrown earlier in this method keeps the window open.
                 settings.Save();
                 ConversionProfileManager.Instance.SaveProfiles();
+                FeedsManager.Instance.Save();
                 Close();
             }
             catch (TelmeLinException exc)

@@ -50,7 +50,10 @@ namespace VD.Core.Integration
             logger.Trace(string.Format("SignIn login={0}", Login));
             ItegrationSettings.Remove(TOKEN);
             string answer = Post(TOKEN_URL, "email=" + WebUtility.UrlEncode(Login) + "&password=" + WebUtility.UrlEncode(password));
-            ItegrationSettings[TOKEN] = TextUtil.JustAfter(answer, "access_token=", "&").Trim();
+            string token = TextUtil.JustAfter(answer, "access_token=", "&");
+            if (string.IsNullOrWhiteSpace(token))
+                throw new TelmeLinException("Facebook refused the sign-in");
+            ItegrationSettings[TOKEN] = token.Trim();
         }
 
         /// <summary>

@@ -32,13 +32,15 @@ namespace VD.Core.Video
         };
 
         /// <summary>
-        /// The handler of the site at the address; null for an address of no known site.
+        /// The handler of the site at the address; null for an address that is not a video page of a
+        /// known site (YouTube's watch?v=, the other sites' /video/ID).
         /// </summary>
         public static VideoDownloadHandler GetHandlerByURL(this string url)
         {
             Uri uri;
             Type type;
-            if (Uri.TryCreate(url, UriKind.Absolute, out uri) && handlers.TryGetValue(uri.Host, out type))
+            if (Uri.TryCreate(url, UriKind.Absolute, out uri) && handlers.TryGetValue(uri.Host, out type)
+                && (type == typeof(YouTubeVideoDownloader) ? uri.AbsolutePath == "/watch" && !string.IsNullOrEmpty(YouTubeURLNormalizer.GetVideoId(url)) : uri.AbsolutePath.StartsWith("/video/")))
                 return new VideoDownloadHandler(type);
             return null;
         }

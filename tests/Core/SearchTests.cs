@@ -1,12 +1,17 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using SiteStandIn;
 using VD.Core;
 using VD.Core.ErrorManagement;
 using VD.Core.Feeds;
 using VD.Core.Integration;
 using VD.Core.Supporting;
+using VD.Core.Video;
 using VD.Core.Video.Search;
 using Xunit;
 
@@ -88,6 +93,41 @@ namespace TelmeLin.Tests.Core
             finally
             {
                 FeedsManager.Instance.FeedDescriptions.Remove(feed);
+            }
+        }
+
+        [Fact]
+        public void ResultsPlayOnlyVideoPagesDownloadAndASignInWithoutTokenIsRefused()
+        {
+            MovieInfo page = VideoSearchManager.SearchVideos(SearchType.Videos, "cats", 0, 10, new List<string> { "www.dailymotion.com" }).First();
+            Assert.Equal(page.LinkUrl, page.EmbedUrl);
+            Assert.NotNull(page.LinkUrl.GetHandlerByURL());
+            Assert.Null("http://www.dailymotion.com/".GetHandlerByURL());
+            Assert.Null("http://www.youtube.com/view_play_list?p=PLcats".GetHandlerByURL());
+            Assert.NotNull("http://www.youtube.com/watch?v=cats01".GetHandlerByURL());
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                using TcpClient client = listener.AcceptTcpClient();
+                var reader = new StreamReader(client.GetStream());
+                int length = 0;
+                for (string line; !string.IsNullOrEmpty(line = reader.ReadLine());)
+                    if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
+                        length = int.Parse(line.Substring(15));
+                reader.Read(new char[length], 0, length);
+                client.GetStream().Write(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 2\r\nConnection: close\r\n\r\nok"));
+            });
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            try
+            {
+                Assert.Throws<TelmeLinException>(() => new FacebookIntegrationOption { Login = "someone@example.com" }.SignIn("secret"));
+            }
+            finally
+            {
+                listener.Stop();
+                TestSetup.UseStandIn();
             }
         }
 

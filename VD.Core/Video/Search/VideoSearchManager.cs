@@ -76,7 +76,7 @@ namespace VD.Core.Video.Search
             info.Title = entry.Title;
             info.Description = entry.Description;
             info.LinkUrl = entry.Link;
-            info.EmbedUrl = entry.EmbedUrl;
+            info.EmbedUrl = entry.EmbedUrl ?? entry.Link;
             info.ThumnailUrl = entry.Thumbnail;
             info.Protocol = site;
             info.IsGoup = entry.PlaylistId != null;

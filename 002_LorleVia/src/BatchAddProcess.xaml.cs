@@ -29,7 +29,7 @@ namespace LorleVia
         }
 
         /// <summary>
-        /// One download per link into the folder, with the profile.
+        /// One download per link into the folder, with the profile, each under a free name.
         /// </summary>
         public void DownloadBatchList(string links, string folder, VideoConversionProfile profile)
         {
@@ -40,14 +40,14 @@ namespace LorleVia
 
         /// <summary>
         /// Downloads the links into the folder as they are served, then joins them into the merge
-        /// file in the profile's format.
+        /// file in the profile's format, which a name without an extension takes.
         /// </summary>
         public void MergeBatchList(string links, string folder, string mergeFile, VideoConversionProfile profile)
         {
             logger.Trace("MergeBatchList");
             IList<Task> sources = AddDownloads(links, folder, ConversionProfileManager.Instance.Profiles[1]);
             if (sources.Count > 0)
-                TaskManager.Instance.AddConversionTask(sources, Path.Combine(folder, mergeFile), profile);
+                TaskManager.Instance.AddConversionTask(sources, Path.Combine(folder, Path.HasExtension(mergeFile) ? mergeFile : mergeFile + "." + profile.FileFormat), profile);
             Close();
         }
 
@@ -69,7 +69,7 @@ namespace LorleVia
                         if (handler == null)
                             throw new TelmeLinException(WPFLocalization.LocExtension.GetString("InvalidURL") + ": " + url);
                         string title = ((BaseVideoDownloader)Activator.CreateInstance(handler.Type)).GetVideoTitle(url);
-                        tasks.Add(TaskManager.Instance.AddDownloadTask(url, Path.Combine(folder, Utils.FormatFileName(title) + "." + profile.FileFormat), 2, profile));
+                        tasks.Add(TaskManager.Instance.AddDownloadTask(url, Utils.GetFreeFileName(folder, Utils.FormatFileName(title), "." + profile.FileFormat), 2, profile));
                     }
                     catch (Exception exc)
                     {

@@ -70,7 +70,8 @@ namespace VD.Core.Tasks
         }
 
         /// <summary>
-        /// The video's file in the cache; a video already there is not fetched again.
+        /// The video's file in the cache; a video already there is not fetched again. Each task
+        /// fetches into its own part file, so two tasks can fetch one video at once.
         /// </summary>
         private string Fetch(CancellationToken token)
         {
@@ -83,7 +84,7 @@ namespace VD.Core.Tasks
             if (File.Exists(cached))
                 return cached;
 
-            string part = cached + ".part";
+            string part = cached + "." + Guid.NewGuid().ToString("N") + ".part";
             WebRequest request = ((Protocols.HttpProtocolProvider)ProtocolProviderFactory.GetProvider(stream.URL)).CreateRequest(stream.URL);
             using (token.Register(request.Abort))
             using (WebResponse response = request.GetResponse())
@@ -98,7 +99,15 @@ namespace VD.Core.Tasks
                     target.Write(buffer, 0, read);
                 }
             }
-            File.Move(part, cached);
+            try
+            {
+                File.Move(part, cached);
+            }
+            catch (IOException) when (File.Exists(cached))
+            {
+                // Another task fetched the same video meanwhile.
+                File.Delete(part);
+            }
             VideoCache.Instance.Trim(cached);
             return cached;
         }

@@ -58,6 +58,32 @@ namespace TelmeLin.Tests.Core
         }
 
         [Fact]
+        public void OneLinkTwiceInABatchGivesTwoVideosBesideTheUsersOwnFile()
+        {
+            const string url = "http://www.youtube.com/watch?v=dogs01";
+            string folder = TestSetup.NewFolder();
+            File.WriteAllText(Path.Combine(folder, "Dogs at the beach.flv"), "mine");
+            VideoCache.Instance.ClearCache();
+            var tasks = new List<Task>();
+            Manager.Suspend();
+            try
+            {
+                for (int i = 0; i < 2; i++)
+                    tasks.Add(Manager.AddDownloadTask(url, Utils.GetFreeFileName(folder, "Dogs at the beach", ".flv"), 0, AsDownloaded));
+            }
+            finally
+            {
+                Manager.Resume();
+            }
+            WaitFor(() => tasks.All(t => t.Status == Task.TaskStatus.Completed || t.Status == Task.TaskStatus.Error));
+
+            Assert.All(tasks, t => Assert.Equal(Task.TaskStatus.Completed, t.Status));
+            Assert.Equal(new[] { "Dogs at the beach(0).flv", "Dogs at the beach(1).flv" }, tasks.Select(t => Path.GetFileName(t.ResultFile)));
+            Assert.All(tasks, t => Assert.Equal(Catalogue.VideoBytes, File.ReadAllBytes(t.ResultFile)));
+            Assert.Equal("mine", File.ReadAllText(Path.Combine(folder, "Dogs at the beach.flv")));
+        }
+
+        [Fact]
         public void DeviceProfileGivesAVideoOfItsFormat()
         {
             VideoConversionProfile phone = DevicePresets.Get(VideoConversionProfile.TargetDevices.Phone3GP);

@@ -47,5 +47,31 @@ namespace TelmeLin.Tests.Proxy
             Assert.Contains("http://v1.youtube.com/videoplayback?id=cats01&itag=5", item.Description);
             Assert.Contains(Path.GetFileName(file), item.Description);
         }
+
+        [Fact]
+        public void KeepAliveVideoIsCaughtAloneUnderABoundedNameAndAnAnswerWithoutRequestIsSkipped()
+        {
+            string folder = TestSetup.NewFolder();
+            ApplicationSettings.Instance.AutomaticDirectory = folder;
+            byte[] video = SiteStandIn.Catalogue.VideoBytes;
+            string videoHead = $"HTTP/1.1 200 OK\r\nContent-Type: video/x-flv\r\nContent-Length: {video.Length}\r\n\r\n";
+            string css = "HTTP/1.1 200 OK\r\nContent-Type: text/css\r\nContent-Length: 10\r\n\r\nbody {a:b}";
+            string first = "GET /videoplayback?id=cats01&sig=" + new string('x', 400) + " HTTP/1.1\r\nHost: v1.youtube.com\r\n\r\n";
+            int logged = LogManager.Instance.Items.Count;
+            var catcher = new HistoryCatcher();
+
+            catcher.ProcessPacket(Segment("10.0.0.2", 80, "10.0.0.1", 5001, 3000, videoHead, video));
+            catcher.ProcessPacket(Segment("10.0.0.2", 80, "10.0.0.1", 5001, 3000 + (uint)(videoHead.Length + video.Length), "", fin: true));
+            catcher.ProcessPacket(Segment("10.0.0.1", 5000, "10.0.0.2", 80, 100, first));
+            catcher.ProcessPacket(Segment("10.0.0.2", 80, "10.0.0.1", 5000, 7000, videoHead, video));
+            catcher.ProcessPacket(Segment("10.0.0.1", 5000, "10.0.0.2", 80, 100 + (uint)first.Length, "GET /style.css HTTP/1.1\r\nHost: v1.youtube.com\r\n\r\n"));
+            catcher.ProcessPacket(Segment("10.0.0.2", 80, "10.0.0.1", 5000, 7000 + (uint)(videoHead.Length + video.Length), css));
+            catcher.ProcessPacket(Segment("10.0.0.2", 80, "10.0.0.1", 5000, 7000 + (uint)(videoHead.Length + video.Length + css.Length), "", fin: true));
+
+            string file = Assert.Single(Directory.GetFiles(folder));
+            Assert.Equal("v1.youtube.com_videoplayback.flv", Path.GetFileName(file));
+            Assert.Equal(video, File.ReadAllBytes(file));
+            Assert.Single(LogManager.Instance.Items.Skip(logged));
+        }
     }
 }

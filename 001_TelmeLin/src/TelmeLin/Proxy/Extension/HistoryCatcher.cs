@@ -13,11 +13,13 @@ namespace TelmeLin.Proxy.Extension
     /// <summary>
     /// Catches the videos of the browser's traffic: every TCP connection on port 80 goes to a
     /// TcpParser of its own, and each video it finds is written into a new file of the settings'
-    /// AutomaticDirectory.
+    /// AutomaticDirectory, named by its address's host and path.
     /// </summary>
     public class HistoryCatcher
     {
         private const string FILTER = "tcp port 80";
+        private const string ANY_DEVICE = "any";
+        private const int MAX_NAME_LENGTH = 100;
         private static readonly TimeSpan IdleTimeout = TimeSpan.FromMinutes(2);
         private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
         private readonly object sync = new object();
@@ -26,12 +28,13 @@ namespace TelmeLin.Proxy.Extension
         private readonly List<ICaptureDevice> devices = new List<ICaptureDevice>();
 
         /// <summary>
-        /// Opens each capture device on TCP port 80.
+        /// Opens each capture device on TCP port 80, but Linux's "any", which repeats the others'
+        /// packets.
         /// </summary>
         public void Start()
         {
             logger.Trace("Start");
-            foreach (ICaptureDevice device in CaptureDeviceList.Instance)
+            foreach (ICaptureDevice device in CaptureDeviceList.Instance.Where(device => device.Name != ANY_DEVICE))
             {
                 try
                 {
@@ -44,6 +47,8 @@ namespace TelmeLin.Proxy.Extension
                 catch (Exception ex)
                 {
                     logger.DebugException("Unable to capture on " + device.Name, ex);
+                    device.OnPacketArrival -= Device_OnPacketArrival;
+                    device.Close();
                 }
             }
         }
@@ -77,12 +82,22 @@ namespace TelmeLin.Proxy.Extension
             }
         }
 
+        /// <summary>
+        /// A packet that can't be handled is logged, and the capture goes on.
+        /// </summary>
         private void Device_OnPacketArrival(object sender, PacketCapture e)
         {
-            RawCapture raw = e.GetPacket();
-            IPv4Packet ipPacket = Packet.ParsePacket(raw.LinkLayerType, raw.Data).Extract<IPv4Packet>();
-            if (ipPacket != null && ipPacket.PayloadPacket is TcpPacket)
-                ProcessPacket(ipPacket);
+            try
+            {
+                RawCapture raw = e.GetPacket();
+                IPv4Packet ipPacket = Packet.ParsePacket(raw.LinkLayerType, raw.Data).Extract<IPv4Packet>();
+                if (ipPacket != null && ipPacket.PayloadPacket is TcpPacket)
+                    ProcessPacket(ipPacket);
+            }
+            catch (Exception ex)
+            {
+                logger.DebugException("Unable to handle a packet", ex);
+            }
         }
 
         /// <summary>
@@ -131,9 +146,12 @@ namespace TelmeLin.Proxy.Extension
             parser.FlashVideoDetected += (url, contentLength) =>
             {
                 string folder = ApplicationSettings.Instance.AutomaticDirectory;
-                if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
+                if (url == null || string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
                     return null;
-                string name = VD.Core.Common.Utils.FormatFileName(url.Replace("http://", string.Empty));
+                string address = TextUtil.JustBefore(url.Replace("http://", string.Empty), "?");
+                if (address.EndsWith(".flv", StringComparison.OrdinalIgnoreCase))
+                    address = address.Substring(0, address.Length - 4);
+                string name = VD.Core.Common.Utils.FormatFileName(address.Substring(0, Math.Min(address.Length, MAX_NAME_LENGTH)));
                 string file = Path.Combine(folder, name + ".flv");
                 for (int i = 1; File.Exists(file); i++)
                     file = Path.Combine(folder, string.Format("{0}({1}).flv", name, i));
@@ -147,8 +165,7 @@ namespace TelmeLin.Proxy.Extension
                 if (!unreported.TryGetValue(parser, out stream))
                     return;
                 unreported.Remove(parser);
-                if (stream.CanWrite)
-                    stream.Flush();
+                stream.Close();
                 VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem()
                 {
                     Type = LogItemType.Information,

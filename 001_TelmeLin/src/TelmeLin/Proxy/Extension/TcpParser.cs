@@ -193,6 +193,10 @@ namespace TelmeLin.Proxy.Extension
                 }
                 else if (startwithResponse)
                 {
+                    // A new response ends the previous video: its stream is no longer written.
+                    if (data_out_file != null)
+                        OnFlashDownloaded(bytes_written[index]);
+                    bytes_written[index] = 0;
                     bool isFlashVideo = flvContentTypes.Contains(responseContentType) || IsFLVDataStream(data, dataOffset);
                     
                     UInt32.TryParse(responseContentLength, out lastHttpResponseLength);
@@ -229,6 +233,7 @@ namespace TelmeLin.Proxy.Extension
             {
                 FlashVideoDownloaded(lastHTTPRequestURL, contentLength);
             }
+            data_out_file = null;
             httpProtocolStartDetected = false;
             lastHttpResponseLength = 0;
             logFileIndex++;

@@ -6,7 +6,7 @@ using NLog;
 namespace VD.Core.Common
 {
     /// <summary>
-    /// Images of the program's resources, files and web addresses.
+    /// Images of the program's resources.
     /// </summary>
     public static class ImageHelper
     {
@@ -15,8 +15,7 @@ namespace VD.Core.Common
         private static Logger logger = LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// The image at a pack path of the program, a file or an http address, at that size; null
-        /// when it can't be read.
+        /// The image at a pack path of the program, at that size; null when it can't be read.
         /// </summary>
         public static ImageSource GetLocalImage(string path, int width, int height)
         {
@@ -25,16 +24,9 @@ namespace VD.Core.Common
                 return null;
             try
             {
-                Uri uri;
-                if (path.StartsWith(COMPONENT_PREFIX))
-                    uri = new Uri(PACK_PREFIX + path);
-                else if (path.StartsWith("/"))
-                    uri = new Uri(PACK_PREFIX + COMPONENT_PREFIX + path);
-                else
-                    uri = new Uri(path, UriKind.RelativeOrAbsolute);
                 BitmapImage image = new BitmapImage();
                 image.BeginInit();
-                image.UriSource = uri;
+                image.UriSource = new Uri(PACK_PREFIX + COMPONENT_PREFIX + path);
                 image.DecodePixelWidth = width;
                 image.DecodePixelHeight = height;
                 image.EndInit();

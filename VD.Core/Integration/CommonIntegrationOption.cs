@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Net;
+using NLog;
 
 namespace VD.Core.Integration
 {
@@ -8,25 +11,79 @@ namespace VD.Core.Integration
     /// </summary>
     public class CommonIntegrationOption
     {
+        private const string LOGIN = "Login";
+        private const string TOKEN = "Token";
+        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private readonly string logoFilePath;
+        private readonly string signInUrl;
+        private readonly string signInForm;
+        private readonly Func<string, string> readToken;
+
         public CommonIntegrationOption()
             : this(null)
         {
         }
 
         public CommonIntegrationOption(Dictionary<string, string> settings)
+            : this(settings, null, null, null, null)
+        {
+        }
+
+        /// <summary>
+        /// The account of a site with its logo: signing in posts the form (the Login and the
+        /// password in place of {0} and {1}) to the address, and the answer gives the token.
+        /// </summary>
+        protected CommonIntegrationOption(Dictionary<string, string> settings, string logoFilePath, string signInUrl, string signInForm, Func<string, string> readToken)
         {
             ItegrationSettings = settings ?? new Dictionary<string, string>();
+            this.logoFilePath = logoFilePath;
+            this.signInUrl = signInUrl;
+            this.signInForm = signInForm;
+            this.readToken = readToken;
         }
 
         /// <summary>
         /// The pack path of the site's logo.
         /// </summary>
-        public virtual string LogoFilePath
+        public string LogoFilePath
         {
-            get { return null; }
+            get { return logoFilePath; }
         }
 
         public Dictionary<string, string> ItegrationSettings { get; private set; }
+
+        public string Login
+        {
+            get { return Setting(LOGIN); }
+            set { ItegrationSettings[LOGIN] = value; }
+        }
+
+        public string Token
+        {
+            get { return Setting(TOKEN); }
+        }
+
+        /// <summary>
+        /// True while the account is signed in.
+        /// </summary>
+        public bool IsAuthorizable
+        {
+            get { return !string.IsNullOrEmpty(Token); }
+        }
+
+        /// <summary>
+        /// Signs the Login in; a refused pair, or an answer without a token, gives
+        /// TelmeLinException.
+        /// </summary>
+        public void SignIn(string password)
+        {
+            logger.Trace(string.Format("SignIn login={0}", Login));
+            ItegrationSettings.Remove(TOKEN);
+            string token = readToken(Post(signInUrl, string.Format(signInForm, WebUtility.UrlEncode(Login), WebUtility.UrlEncode(password))));
+            if (string.IsNullOrWhiteSpace(token))
+                throw new TelmeLinException(new Uri(signInUrl).Host + " refused the sign-in");
+            ItegrationSettings[TOKEN] = token.Trim();
+        }
 
         protected string Setting(string name)
         {

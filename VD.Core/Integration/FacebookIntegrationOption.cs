@@ -13,47 +13,11 @@ namespace VD.Core.Integration
     {
         private const string TOKEN_URL = "http://graph.facebook.com/oauth/access_token";
         private const string FEED_URL = "http://graph.facebook.com/me/feed";
-        private const string LOGIN = "Login";
-        private const string TOKEN = "Token";
         private static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
-        public FacebookIntegrationOption()
+        public FacebookIntegrationOption(Dictionary<string, string> settings = null)
+            : base(settings, "/img/sites/24x24/facebook.png", TOKEN_URL, "email={0}&password={1}", answer => TextUtil.JustAfter(answer, "access_token=", "&"))
         {
-        }
-
-        public FacebookIntegrationOption(Dictionary<string, string> settings)
-            : base(settings)
-        {
-        }
-
-        public override string LogoFilePath
-        {
-            get { return "/img/sites/24x24/facebook.png"; }
-        }
-
-        public string Login
-        {
-            get { return Setting(LOGIN); }
-            set { ItegrationSettings[LOGIN] = value; }
-        }
-
-        public bool IsAuthorizable
-        {
-            get { return !string.IsNullOrEmpty(Setting(TOKEN)); }
-        }
-
-        /// <summary>
-        /// Signs the Login in; a refused pair gives TelmeLinException.
-        /// </summary>
-        public void SignIn(string password)
-        {
-            logger.Trace(string.Format("SignIn login={0}", Login));
-            ItegrationSettings.Remove(TOKEN);
-            string answer = Post(TOKEN_URL, "email=" + WebUtility.UrlEncode(Login) + "&password=" + WebUtility.UrlEncode(password));
-            string token = TextUtil.JustAfter(answer, "access_token=", "&");
-            if (string.IsNullOrWhiteSpace(token))
-                throw new TelmeLinException("Facebook refused the sign-in");
-            ItegrationSettings[TOKEN] = token.Trim();
         }
 
         /// <summary>
@@ -68,7 +32,7 @@ namespace VD.Core.Integration
             {
                 if (facebook == null || !facebook.IsAuthorizable)
                     throw new TelmeLinException("Sign in to Facebook in the settings first");
-                Post(FEED_URL, "access_token=" + WebUtility.UrlEncode(facebook.Setting(TOKEN)) + "&link=" + WebUtility.UrlEncode(url)
+                Post(FEED_URL, "access_token=" + WebUtility.UrlEncode(facebook.Token) + "&link=" + WebUtility.UrlEncode(url)
                     + "&name=" + WebUtility.UrlEncode(caption) + "&message=" + WebUtility.UrlEncode(text));
             }
             catch (Exception ex)

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
-using NLog;
 
 namespace VD.Core.Integration
 {
@@ -12,55 +10,11 @@ namespace VD.Core.Integration
     public class YouTubeIntegrationOption : CommonIntegrationOption
     {
         private const string CLIENT_LOGIN_URL = "http://www.google.com/accounts/ClientLogin";
-        private const string LOGIN = "Login";
-        private const string TOKEN = "Token";
-        private static Logger logger = LogManager.GetCurrentClassLogger();
 
-        public YouTubeIntegrationOption()
+        public YouTubeIntegrationOption(Dictionary<string, string> settings = null)
+            : base(settings, "/img/sites/24x24/youtube.png", CLIENT_LOGIN_URL, "accountType=GOOGLE&service=youtube&Email={0}&Passwd={1}",
+                answer => answer.Split('\n').Where(line => line.StartsWith("Auth=")).Select(line => line.Substring(5)).FirstOrDefault())
         {
-        }
-
-        public YouTubeIntegrationOption(Dictionary<string, string> settings)
-            : base(settings)
-        {
-        }
-
-        public override string LogoFilePath
-        {
-            get { return "/img/sites/24x24/youtube.png"; }
-        }
-
-        public string Login
-        {
-            get { return Setting(LOGIN); }
-            set { ItegrationSettings[LOGIN] = value; }
-        }
-
-        public string Token
-        {
-            get { return Setting(TOKEN); }
-        }
-
-        /// <summary>
-        /// True while the account is signed in.
-        /// </summary>
-        public bool IsAuthorizable
-        {
-            get { return !string.IsNullOrEmpty(Token); }
-        }
-
-        /// <summary>
-        /// Signs the Login in; a refused pair gives TelmeLinException.
-        /// </summary>
-        public void SignIn(string password)
-        {
-            logger.Trace(string.Format("SignIn login={0}", Login));
-            ItegrationSettings.Remove(TOKEN);
-            string answer = Post(CLIENT_LOGIN_URL, "accountType=GOOGLE&service=youtube&Email=" + WebUtility.UrlEncode(Login) + "&Passwd=" + WebUtility.UrlEncode(password));
-            string token = answer.Split('\n').Where(line => line.StartsWith("Auth=")).Select(line => line.Substring(5).Trim()).FirstOrDefault();
-            if (string.IsNullOrEmpty(token))
-                throw new TelmeLinException("YouTube refused the sign-in");
-            ItegrationSettings[TOKEN] = token;
         }
     }
 }

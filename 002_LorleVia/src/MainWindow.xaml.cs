@@ -88,7 +88,8 @@ namespace LorleVia
         }
 
         /// <summary>
-        /// A busy panel's tab header is shown in bold; the download panel tells it from worker threads.
+        /// A busy panel's tab header is shown in bold; the download panel tells it from worker
+        /// threads.
         /// </summary>
         private void Panel_ActivityChange(object sender, EventArgs e)
         {

@@ -119,15 +119,27 @@ namespace LorleVia
                         return;
                     }
 
-                    // Unlike the non-merge path, there is no try/catch here, so an exception from
-                    // MergeBatchList leaves this window disabled and open.
-                    BatchAddProcess batchProcess = new BatchAddProcess();
-                    batchProcess.Owner = this;
-                    this.IsEnabled = false;
-                    batchProcess.Show();
+                    // As in the non-merge path, an exception from MergeBatchList is logged and the
+                    // finally block re-enables this window.
+                    try
+                    {
+                        BatchAddProcess batchProcess = new BatchAddProcess();
+                        batchProcess.Owner = this;
+                        this.IsEnabled = false;
+                        batchProcess.Show();
 
-                    batchProcess.MergeBatchList(txt.Text, txtDirectory.Text, txtMergeFile.Text, SelectedConversionProfile);
-                    this.Close();
+                        batchProcess.MergeBatchList(txt.Text, txtDirectory.Text, txtMergeFile.Text, SelectedConversionProfile);
+                        this.Close();
+                    }
+                    catch (Exception exc)
+                    {
+                        logger.DebugException("btnOk_Click", exc);
+                        VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem() { Type = LogItemType.Error, Description = exc.Message, Occured = DateTime.Now, Exception = exc });
+                    }
+                    finally
+                    {
+                        this.IsEnabled = true;
+                    }
                 }
             }
             

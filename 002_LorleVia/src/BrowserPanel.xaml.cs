@@ -186,7 +186,19 @@ namespace LorleVia
             if (url.IndexOf("://") == -1)
                 url = "http://" + url;
 
-            Browser.Navigate(new Uri(url));
+            try
+            {
+                Browser.Navigate(new Uri(url));
+            }
+            catch (UriFormatException ee)
+            {
+                logger.DebugException("Problems with open web-site", ee);
+
+                MessageBox.Show(
+                    LocExtension.GetString("ProblemToOpenWebSite"),
+                    LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Error
+                );
+            }
         }
 
         /// <summary>
@@ -245,9 +257,11 @@ namespace LorleVia
 
             // The Download button is shown only when GetHandlerByURL returns a handler for the
             // current address text. The glow is cleared first so a success or failure colour from
-            // an earlier link does not show on the new page.
+            // an earlier link does not show on the new page; the animation that holds the radius
+            // is removed, or it would keep overriding the value set here.
             var handler = Url.GetHandlerByURL();
 
+            btnBrowserDownload.Effect.BeginAnimation(DropShadowEffect.BlurRadiusProperty, null);
             ((DropShadowEffect)btnBrowserDownload.Effect).BlurRadius = 0;
             ((DropShadowEffect)btnBrowserDownload.Effect).Color = Colors.Transparent;
             // Hidden, unlike Collapsed, keeps the button's column width, so the Go buttons and

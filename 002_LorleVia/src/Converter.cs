@@ -22,9 +22,9 @@ namespace LorleVia
         {
             if (value == null)
                 return null;
-            // Only line feeds are replaced, one space each, so "a\r\nb" becomes "a\r b" and the
-            // length is unchanged. A non-string value throws InvalidCastException.
-            return ((string)value).Replace('\n',' ');
+            // Windows, Unix and old Mac line breaks become one space each, so "a\r\nb" becomes
+            // "a b". A non-string value throws InvalidCastException.
+            return ((string)value).Replace("\r\n", " ").Replace('\n',' ').Replace('\r', ' ');
         }
 
 

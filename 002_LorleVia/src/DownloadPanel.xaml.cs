@@ -286,18 +286,14 @@ namespace LorleVia
 
 
         /// <summary>
-        /// Can be called from any thread. The cursor change is queued onto the UI thread from a
-        /// separate short-lived thread, so the calling thread never blocks on the Dispatcher.
+        /// Can be called from any thread. The cursor change is queued onto the UI thread, so the
+        /// calling thread never blocks on the Dispatcher, and changes apply in the order made.
         /// </summary>
         private void SetCursorSafe(Cursor cursor)
         {
             logger.Trace("SetCursorSafe");
-            Thread thr = new Thread(delegate()
-            {
-                this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, 
-                    (ThreadStart)delegate(){ this.Cursor = cursor; });
-            });
-            thr.Start();
+            this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, 
+                (ThreadStart)delegate(){ this.Cursor = cursor; });
         }
         
         /// <summary>

@@ -10,8 +10,7 @@ namespace LorleVia
     {
         /// <summary>
         /// Depth-first search that returns the first match, including parent itself. It descends
-        /// only through children that are themselves T, so other children and everything below them
-        /// are never visited.
+        /// through every child, so a match nested in a container of another type is found too.
         /// </summary>
         public static T FindChild<T>(this DependencyObject parent, Func<T, bool> predicate) where T : DependencyObject
         {
@@ -24,13 +23,9 @@ namespace LorleVia
             for (int i = 0; i < count; i++)
             {
                 DependencyObject child = VisualTreeHelper.GetChild(parent, i);
-                var dependency = child as T;
-                if (dependency != null)
-                {
-                    var d = FindChild((DependencyObject)dependency, predicate);
-                    if (d != null)
-                        return d;
-                }
+                var d = FindChild(child, predicate);
+                if (d != null)
+                    return d;
             }
 
             return null;
@@ -39,13 +34,13 @@ namespace LorleVia
         public static Window GetParentWindow(this UserControl control)
         {
             DependencyObject p = control;
-            // Stops at the first ancestor whose direct base class is Window, such as a window
-            // class derived straight from Window.
+            // Stops at the first ancestor that is a Window; a control with no window above it
+            // gives null.
             do
             {
                 // The control's immediate parent is the first candidate.
                 p = LogicalTreeHelper.GetParent(p);
-            } while (p.GetType().BaseType != typeof(Window));
+            } while (p != null && !(p is Window));
             
             return p as Window;
         }
@@ -79,6 +74,7 @@ namespace LorleVia
                 output = dlg.SelectedPath;
             else
                 output = null;
+            dlg.Dispose();
             return result;
         }
     }

@@ -233,9 +233,12 @@ namespace LorleVia
                     videoItemSource.Refresh();
                     if (vi.DownloadImmediately) { urlForDownload.Add(vi.LinkUrl); }
                 }
-                // If the worker is still busy from an earlier Append, RunWorkerAsync throws; the
-                // catch below logs this as a populate warning and those downloads do not start.
-                backgroundDownloadStarter.RunWorkerAsync(urlForDownload);
+                // If the worker is still busy from an earlier Append, RunWorkerAsync would throw, so
+                // these downloads are queued here instead.
+                if (backgroundDownloadStarter.IsBusy)
+                    backgroundDownloadStarted_DoWork(this, new DoWorkEventArgs(urlForDownload));
+                else
+                    backgroundDownloadStarter.RunWorkerAsync(urlForDownload);
             }
             catch (Exception e)
             {

@@ -38,8 +38,7 @@ namespace LorleVia
         private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         /// <summary>
-        /// Replaced by each new search, so after a restart only the latest worker thread is kept
-        /// here.
+        /// Replaced by each new search; no search starts while one is still running.
         /// </summary>
         private Thread videoSearchThread;
 
@@ -106,8 +105,9 @@ namespace LorleVia
         /// </summary>
         private void StopSearch()
         {
+            // IsAlive, as a search that waits for the site's answer is not in the Running state.
             if (videoSearchThread != null &&
-                videoSearchThread.ThreadState == System.Threading.ThreadState.Running)
+                videoSearchThread.IsAlive)
             {
                 // The abort surfaces in Search as a ThreadAbortException, which is swallowed
                 // there; its finally block still runs and stores the parameters.
@@ -183,6 +183,9 @@ namespace LorleVia
         /// </summary>
         private void ContinueSearch()
         {
+            // While a search runs, its results come first and nothing more is asked.
+            if (IsActive)
+                return;
             // With no earlier search, continuing starts a fresh search from the current controls.
             if (LastSearchParameters == null)
                 InitSearch();
@@ -242,9 +245,9 @@ namespace LorleVia
             }
             catch (Exception e)
             {
-                // Only TelmeLinException reaches the application log; any other failure is
-                // logged at Debug level only.
+                // Any other failure, such as a network error, reaches the application log too.
                 logger.DebugException("Search failed", e);
+                VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem { Type = LogItemType.Error, Description = e.Message, Occured = DateTime.Now, Exception = e });
             }
             finally
             {
@@ -512,6 +515,9 @@ namespace LorleVia
         /// <param name="e"></param>
         private void itemsExplorer_ExpandGroup(object sender, VideoItemGoupEventArgs e)
         {
+            // While a search runs, its results come first and the group is not expanded.
+            if (IsActive)
+                return;
             // The group's ID is used as the keyword for a plain video search, and results replace
             // the list because the start index is 0.
             SearchParameters searchParams = new SearchParameters { Keywords = e.GroupID, Type = SearchType.Videos };

@@ -58,11 +58,12 @@ namespace LorleVia
             {
                 // The change is expressed relative to NormalValue, for example Value 150 with
                 // NormalValue 100 shows "+50%"; lower values already carry their own minus sign.
-                this.AutoToolTip.Content = string.Format("+{0}%", (this.Value - this.NormalValue) * 100 / this.NormalValue);
+                // The percentage is rounded to the slider's AutoToolTipPrecision.
+                this.AutoToolTip.Content = string.Format("+{0}%", System.Math.Round((this.Value - this.NormalValue) * 100 / this.NormalValue, this.AutoToolTipPrecision));
             }
             else
             {
-                this.AutoToolTip.Content = string.Format("{0}%", (this.Value - this.NormalValue) * 100 / this.NormalValue);
+                this.AutoToolTip.Content = string.Format("{0}%", System.Math.Round((this.Value - this.NormalValue) * 100 / this.NormalValue, this.AutoToolTipPrecision));
             }
         }
 

@@ -39,8 +39,9 @@ namespace LorleVia
             {
                 string percentWidth = parameter.ToString();
                 // The number is parsed without its last character and used directly as a factor:
-                // "0.5%" on a 400-wide list gives 200, while "50%" would give 20000.
-                double percentage = double.Parse(percentWidth.Substring(0, percentWidth.Length - 1));
+                // "0.5%" on a 400-wide list gives 200, while "50%" would give 20000. The parameter
+                // is XAML text, so it is read with the invariant culture whatever the user's one.
+                double percentage = double.Parse(percentWidth.Substring(0, percentWidth.Length - 1), CultureInfo.InvariantCulture);
                 return lv.ActualWidth * percentage;
             }
             else

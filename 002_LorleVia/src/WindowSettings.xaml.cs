@@ -780,7 +780,7 @@ namespace LorleVia
 
         /// <summary>
         /// With no feed selected, Save creates a default feed, fills it from the form and adds it
-        /// to the list only if SaveFeed does not throw.
+        /// to the list only if SaveFeed does not throw; the list is then written with it.
         /// </summary>
         private void btnSaveFeed_Click(object sender, Windows.RoutedEventArgs e)
         {
@@ -801,6 +801,7 @@ namespace LorleVia
                             };
                         SaveFeed(feedDesc);
                         feeds.Add(feedDesc);
+                        VD.Core.Feeds.FeedsManager.Instance.Save();
                         lbFeeds.SelectedIndex = lbFeeds.Items.Count - 1;
                     }
                     else
@@ -850,7 +851,14 @@ namespace LorleVia
                     {
                         if (MessageBox.Show(LocExtension.GetString("NotSavedWarning"), LocExtension.GetString("ApplicationName"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation) == MessageBoxResult.Yes)
                         {
-                            SaveFeed(e.RemovedItems[0] as FeedDescription);
+                            try
+                            {
+                                SaveFeed(e.RemovedItems[0] as FeedDescription);
+                            }
+                            catch (TelmeLinException ex)
+                            {
+                                MessageBox.Show(ex.Message, LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                            }
                         }
                     }
                 }

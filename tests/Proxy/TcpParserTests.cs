@@ -64,6 +64,41 @@ namespace TelmeLin.Tests.Proxy
             Assert.All(urls, url => Assert.Equal("http://v1.youtube.com/videoplayback?id=abc&itag=5", url));
         }
 
+        /// <summary>One keep-alive connection: a video, a page, a second video in two segments, then the
+        /// close. Each video is reported once with its own bytes, and the page is written nowhere.</summary>
+        [Fact]
+        public void EachVideoOfAKeepAliveConnectionIsReportedOnceWithItsOwnBytes()
+        {
+            byte[] body = FlvBody();
+            var parser = new TcpParser();
+            var caught = new List<MemoryStream>();
+            var downloaded = new List<long>();
+            parser.FlashVideoDetected += (url, length) => { caught.Add(new MemoryStream()); return caught.Last(); };
+            parser.FlashVideoDownloaded += (url, length) => downloaded.Add(length);
+            byte[] videoHead = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Type: video/x-flv\r\nContent-Length: {body.Length}\r\n\r\n");
+            byte[] page = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: 13\r\n\r\n<html></html>");
+            uint client = 1000, server = 5000;
+            void Send(bool fromClient, byte[] data)
+            {
+                parser.ReassemblePacket(fromClient ? Segment(Client, Server, client, data) : Segment(Server, Client, server, data), false);
+                if (fromClient) client += (uint)data.Length; else server += (uint)data.Length;
+            }
+
+            Send(true, Encoding.ASCII.GetBytes("GET /videoplayback?id=abc&itag=5 HTTP/1.1\r\nHost: v1.youtube.com\r\n\r\n"));
+            Send(false, videoHead.Concat(body).ToArray());
+            Send(true, Encoding.ASCII.GetBytes("GET /watch?v=abc HTTP/1.1\r\nHost: www.youtube.com\r\n\r\n"));
+            Send(false, page);
+            Send(true, Encoding.ASCII.GetBytes("GET /videoplayback?id=abc&itag=34 HTTP/1.1\r\nHost: v1.youtube.com\r\n\r\n"));
+            Send(false, videoHead.Concat(body.Take(100)).ToArray());
+            Send(false, body.Skip(100).ToArray());
+            Assert.Equal(new long[] { body.Length, body.Length }, downloaded);
+            parser.Close(false);
+
+            Assert.Equal(2, downloaded.Count);
+            Assert.Equal(2, caught.Count);
+            Assert.All(caught, stream => Assert.Equal(body, stream.ToArray()));
+        }
+
         [Theory]
         [InlineData("application/octet-stream", true, true)]
         [InlineData("video/mp4; codecs=avc1", false, true)]

@@ -66,6 +66,19 @@ namespace TelmeLin.Tests.Proxy
             Assert.Equal("Cats & dogs", handler.GetVideoName(Watch));
         }
 
+        /// <summary>An answer that has no blank line after a header block is read whole.</summary>
+        [Fact]
+        public void InfoAnswerWithoutHeaderBlockIsReadWhole()
+        {
+            var cache = new MemoryCache();
+            var handler = new YouTubeInfoHandler(cache);
+            var none = new StringDictionary();
+
+            Assert.True(handler.HandleRequestedResult(Info, none));
+            handler.HanledReceivedResult(Info, none, new MemoryStream(Encoding.ASCII.GetBytes(InfoText + "\r\n")));
+            Assert.Equal(Streams, Assert.Single(cache.Items).ItemLocations);
+        }
+
         [Fact]
         public void RequestsAreTakenOnlyForWatchPagesAndNewInfoAddresses()
         {

@@ -124,10 +124,12 @@ namespace TelmeLin.Proxy.Extension
                 if (tcpPacket.PayloadPacket == null)
                     return;
             }
+            // A payload that PacketDotNet parsed into a packet of its own is taken as its bytes.
+            byte[] payload = tcpPacket.PayloadData ?? tcpPacket.PayloadPacket.Bytes;
             ReassembleTcp(tcpPacket.SequenceNumber,
-              (ulong)tcpPacket.PayloadData.Length,
-              tcpPacket.PayloadData,
-              (ulong)tcpPacket.PayloadData.Length,              
+              (ulong)payload.Length,
+              payload,
+              (ulong)payload.Length,              
               tcpPacket.Synchronize,              
               ipPacket.SourceAddress.Address,
               ipPacket.DestinationAddress.Address,

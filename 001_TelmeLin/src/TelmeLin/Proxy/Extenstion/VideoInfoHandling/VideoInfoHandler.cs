@@ -133,7 +133,7 @@ namespace TelmeLin.Proxy.Extenstion.VideoInfoHandling
             int numOfBytesRead = resStream.Read(receivedData, 0, numOfBytesToRead);
             int index = 0;
             char[] dataEndDelimiterArray = "\r\n\r\n".ToCharArray();            
-            while (index < numOfBytesRead)
+            while (index + dataEndDelimiterArray.Length <= numOfBytesRead)
             {
                 if (receivedData[index] == dataEndDelimiterArray[0] &&
                    receivedData[index + 1] == dataEndDelimiterArray[1] &&
@@ -142,7 +142,7 @@ namespace TelmeLin.Proxy.Extenstion.VideoInfoHandling
                     break;
                 index++;
             }
-            index = index > 0 && index < numOfBytesRead ? index + dataEndDelimiterArray.Length : 0;
+            index = index > 0 && index + dataEndDelimiterArray.Length <= numOfBytesRead ? index + dataEndDelimiterArray.Length : 0;
             string receivedHeaders = Encoding.ASCII.GetString(receivedData, 0, index);
             StringDictionary headers = new StringDictionary();
             foreach (string header in receivedHeaders.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))

@@ -256,8 +256,8 @@ namespace LorleVia
         }
         
         /// <summary>
-        /// Runs on a worker thread. Each download is queued to the UI thread because InitDownload
-        /// touches controls.
+        /// Runs on a worker thread, or on the UI thread while the worker is busy. Each download is
+        /// queued to the UI thread because InitDownload touches controls.
         /// </summary>
         private void backgroundDownloadStarted_DoWork(object sender, DoWorkEventArgs e)
         {

@@ -54,7 +54,7 @@ namespace TelmeLin.Proxy.Example
             YouTubeInfoHandler handler = new YouTubeInfoHandler(cache);
             string watch = "http://www.youtube.com/watch?v=abc";
             if (handler.HandleRequestedResult(watch, new StringDictionary()))
-                handler.HanledReceivedResult(watch, new StringDictionary(), new MemoryStream(Encoding.UTF8.GetBytes(page)));
+                handler.HandleReceivedResult(watch, new StringDictionary(), new MemoryStream(Encoding.UTF8.GetBytes(page)));
             foreach (CacheItem item in cache.Items)
                 Console.WriteLine("Cache item \"{0}\" from {1}: {2}", item.Caption, item.RefererURL, string.Join(", ", item.ItemLocations));
         }

@@ -6,7 +6,7 @@ namespace VD.Core.Video
     /// </summary>
     public class VideoInfo
     {
-        public string Titile { get; set; }
+        public string Title { get; set; }
 
         public ResourceLocation[] Mirrors { get; set; }
     }

@@ -50,12 +50,12 @@ namespace TelmeLin.Tests.Proxy
             var none = new StringDictionary();
 
             Assert.True(handler.HandleRequestedResult(Info, none));
-            handler.HanledReceivedResult(Info, none, Response(InfoText, gzip));
+            handler.HandleReceivedResult(Info, none, Response(InfoText, gzip));
             Assert.Equal(Streams, Assert.Single(cache.Items).ItemLocations);
             Assert.True(handler.HandleRequestedResult(Watch, none));
             string page = "<html><head><title>Cats &amp; dogs - YouTube</title></head><body><embed flashvars=\""
                 + WebUtility.HtmlEncode(InfoText) + "\"/></body></html>";
-            handler.HanledReceivedResult(Watch, none, Response(page, false));
+            handler.HandleReceivedResult(Watch, none, Response(page, false));
 
             CacheItem item = Assert.Single(cache.Items);
             Assert.Equal(Watch, item.RefererURL);
@@ -75,7 +75,7 @@ namespace TelmeLin.Tests.Proxy
             var none = new StringDictionary();
 
             Assert.True(handler.HandleRequestedResult(Info, none));
-            handler.HanledReceivedResult(Info, none, new MemoryStream(Encoding.ASCII.GetBytes(InfoText + "\r\n")));
+            handler.HandleReceivedResult(Info, none, new MemoryStream(Encoding.ASCII.GetBytes(InfoText + "\r\n")));
             Assert.Equal(Streams, Assert.Single(cache.Items).ItemLocations);
         }
 

@@ -17,7 +17,7 @@ namespace VD.Core.Video.Impl
         public override string GetVideoTitle(string url)
         {
             logger.Trace(string.Format("GetVideoTitle url={0}", url));
-            return GetVideoInfo(url).Titile;
+            return GetVideoInfo(url).Title;
         }
 
         public override ResourceLocation GetVideoStream(string url, int quality)

@@ -47,7 +47,7 @@ namespace VD.Core.Video.Impl
 
             string title;
             fields.TryGetValue("title", out title);
-            return new VideoInfo() { Titile = title, Mirrors = mirrors.ToArray() };
+            return new VideoInfo() { Title = title, Mirrors = mirrors.ToArray() };
         }
     }
 }

@@ -9,14 +9,14 @@ namespace TelmeLin.Proxy
     public interface ICacheExtender
     {
         /// <summary>
-        /// True when the answer to this request is wanted by HanledReceivedResult.
+        /// True when the answer to this request is wanted by HandleReceivedResult.
         /// </summary>
         bool HandleRequestedResult(string requestedURL, StringDictionary headers);
 
         /// <summary>
         /// Reads the answer (its header block and its body) to a request that was wanted.
         /// </summary>
-        void HanledReceivedResult(string resultURL, StringDictionary headers, Stream resStream);
+        void HandleReceivedResult(string resultURL, StringDictionary headers, Stream resStream);
 
         /// <summary>
         /// The page of the video whose stream the address serves, or null.

@@ -90,14 +90,14 @@ namespace TelmeLin.Proxy.Extenstion.VideoInfoHandling
                     VD.Core.Video.VideoInfo videoInfo = InfoAnalyzer.ParseVideoInfo(pageData);
                     
                     if (!this.videoInfo.ContainsKey(infoResources[requestedURL]))
-                        this.videoInfo.Add(infoResources[requestedURL], videoInfo.Titile);
+                        this.videoInfo.Add(infoResources[requestedURL], videoInfo.Title);
 
                     foreach (VD.Core.ResourceLocation loc in videoInfo.Mirrors)
                     {
                         if (!videoURLMap.ContainsKey(loc.URL))
                             videoURLMap.Add(loc.URL, infoResources[requestedURL]);
                     }                   
-                    SetCacheItem(videoInfo.Mirrors, infoResources[requestedURL], videoInfo.Titile);
+                    SetCacheItem(videoInfo.Mirrors, infoResources[requestedURL], videoInfo.Title);
                 }
                 catch (Exception ex)
                 {

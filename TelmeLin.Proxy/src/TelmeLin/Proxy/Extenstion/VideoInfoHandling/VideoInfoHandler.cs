@@ -35,9 +35,9 @@ namespace TelmeLin.Proxy.Extenstion.VideoInfoHandling
             this.cacheManager = cacheManager;
         }
 
-        public void HanledReceivedResult(string resultURL, StringDictionary headers, Stream resStream)
+        public void HandleReceivedResult(string resultURL, StringDictionary headers, Stream resStream)
         {            
-            logger.Trace("HanledReceivedResult");
+            logger.Trace("HandleReceivedResult");
 
             if (resStream != null && resStream.CanRead)
             {

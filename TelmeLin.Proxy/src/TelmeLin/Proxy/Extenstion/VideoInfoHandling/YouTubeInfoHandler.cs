@@ -75,10 +75,10 @@ namespace TelmeLin.Proxy.Extenstion.VideoInfoHandling
             try
             {
                 VD.Core.Video.VideoInfo info = InfoAnalyzer.ParseVideoInfo(WebUtility.HtmlDecode(flashvars.Groups[1].Value));
-                videoInfo[requestedURL] = info.Titile;
+                videoInfo[requestedURL] = info.Title;
                 foreach (VD.Core.ResourceLocation loc in info.Mirrors)
                     videoURLMap[loc.URL] = requestedURL;
-                SetCacheItem(info.Mirrors, requestedURL, info.Titile);
+                SetCacheItem(info.Mirrors, requestedURL, info.Title);
             }
             catch (Exception ex)
             {

@@ -108,7 +108,7 @@ namespace VD.Core
         [DataMember(Name = "IntegrationOptions")]
         private Dictionary<string, Dictionary<string, string>> IntegrationSettings
         {
-            get { return IntegrationOptions.ToDictionary(option => option.Key, option => option.Value.ItegrationSettings); }
+            get { return IntegrationOptions.ToDictionary(option => option.Key, option => option.Value.IntegrationSettings); }
             set { IntegrationOptions = value.ToDictionary(option => option.Key, option => CreateOption(option.Key, option.Value)); }
         }
 

@@ -16,7 +16,7 @@ namespace VD.Core
 
         public string EmbedUrl { get; set; }
 
-        public string ThumnailUrl { get; set; }
+        public string ThumbnailUrl { get; set; }
 
         /// <summary>
         /// The site, such as youtube.com.
@@ -26,7 +26,7 @@ namespace VD.Core
         /// <summary>
         /// True for a group; a search for its GroupID lists its videos.
         /// </summary>
-        public bool IsGoup { get; set; }
+        public bool IsGroup { get; set; }
 
         public string GroupID { get; set; }
 

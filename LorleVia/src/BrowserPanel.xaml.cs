@@ -128,7 +128,7 @@ namespace LorleVia
                 // The cast throws if nothing is selected or the item is not a ComboBoxItem, and
                 // Tag.ToString throws if Tag is null. Both cases end in the catch and show an
                 // error message.
-                txtUrlBrowser.Text = ((ComboBoxItem)cbideo.SelectedItem).Tag.ToString();
+                txtUrlBrowser.Text = ((ComboBoxItem)cbVideo.SelectedItem).Tag.ToString();
                 NavigateBrowser(txtUrlBrowser.Text);
             }
             catch (Exception ee)
@@ -352,9 +352,9 @@ namespace LorleVia
                 _ActivityChange(this,new EventArgs() );
         }
 
-        private void cbideo_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        private void cbVideo_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            logger.Trace("cbideo_SelectionChanged");
+            logger.Trace("cbVideo_SelectionChanged");
 
             try
             {
@@ -362,8 +362,8 @@ namespace LorleVia
                 // navigated while the list is being filled.
                 if (this.IsLoaded)
                 {
-                    txtUrlBrowser.Text = ((ComboBoxItem)cbideo.SelectedItem).Tag.ToString();
-                    Browser.Navigate(new Uri(((ComboBoxItem)cbideo.SelectedItem).Tag.ToString()));
+                    txtUrlBrowser.Text = ((ComboBoxItem)cbVideo.SelectedItem).Tag.ToString();
+                    Browser.Navigate(new Uri(((ComboBoxItem)cbVideo.SelectedItem).Tag.ToString()));
                 }
             }
             catch (Exception ee)

@@ -39,7 +39,7 @@ namespace LorleVia
         public string FileName { get; set; }
     }
 
-    public class VideoItemGoupEventArgs : EventArgs
+    public class VideoItemGroupEventArgs : EventArgs
     {
         /// <summary>
         /// The group's keyword, which lists its videos.

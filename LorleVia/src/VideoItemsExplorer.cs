@@ -30,7 +30,7 @@ namespace LorleVia
         public event EventHandler<DownloadEventArgs> Download;
         public event EventHandler<UrlEventArgs> Browse;
         public event EventHandler<EventArgs> AskMore;
-        public event EventHandler<VideoItemGoupEventArgs> ExpandGroup;
+        public event EventHandler<VideoItemGroupEventArgs> ExpandGroup;
 
         public enum ExplorerMode { Thumbnail, Grid }
 
@@ -72,7 +72,7 @@ namespace LorleVia
             gridVideoItems.ItemsSource = videoItemSource;
             // Used by Append to start queued auto-downloads after the items are on screen.
             backgroundDownloadStarter = new BackgroundWorker();
-            backgroundDownloadStarter.DoWork += new DoWorkEventHandler(backgroundDownloadStarted_DoWork);
+            backgroundDownloadStarter.DoWork += new DoWorkEventHandler(backgroundDownloadStarter_DoWork);
         }
 
 
@@ -226,7 +226,7 @@ namespace LorleVia
                 IList<string> urlForDownload = new List<string>();
                 foreach (var vi in infos)
                 {
-                    if (string.IsNullOrEmpty(vi.ThumnailUrl)) { vi.ThumnailUrl = NO_VIDEO_IMAGE; }
+                    if (string.IsNullOrEmpty(vi.ThumbnailUrl)) { vi.ThumbnailUrl = NO_VIDEO_IMAGE; }
                     dataObjects.Add(vi);
                     // Refreshing per item updates the view as each item is added, at the cost of
                     // one refresh per item.
@@ -236,7 +236,7 @@ namespace LorleVia
                 // If the worker is still busy from an earlier Append, RunWorkerAsync would throw, so
                 // these downloads are queued here instead.
                 if (backgroundDownloadStarter.IsBusy)
-                    backgroundDownloadStarted_DoWork(this, new DoWorkEventArgs(urlForDownload));
+                    backgroundDownloadStarter_DoWork(this, new DoWorkEventArgs(urlForDownload));
                 else
                     backgroundDownloadStarter.RunWorkerAsync(urlForDownload);
             }
@@ -259,7 +259,7 @@ namespace LorleVia
         /// Runs on a worker thread, or on the UI thread while the worker is busy. Each download is
         /// queued to the UI thread because InitDownload touches controls.
         /// </summary>
-        private void backgroundDownloadStarted_DoWork(object sender, DoWorkEventArgs e)
+        private void backgroundDownloadStarter_DoWork(object sender, DoWorkEventArgs e)
         {
             // A single string is passed to InitDownload directly on this thread.
             if (e.Argument is string) { InitDownload((string)e.Argument, true); }
@@ -324,7 +324,7 @@ namespace LorleVia
         private void OnExpandGroup(string groupID)
         {
             logger.Trace("OnExpandGroup");
-            if (ExpandGroup != null) { ExpandGroup(this, new VideoItemGoupEventArgs { GroupID = groupID}); }
+            if (ExpandGroup != null) { ExpandGroup(this, new VideoItemGroupEventArgs { GroupID = groupID}); }
         }
 
         private void btnDownload_Click(object sender, RoutedEventArgs e)

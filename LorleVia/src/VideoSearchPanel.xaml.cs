@@ -513,7 +513,7 @@ namespace LorleVia
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void itemsExplorer_ExpandGroup(object sender, VideoItemGoupEventArgs e)
+        private void itemsExplorer_ExpandGroup(object sender, VideoItemGroupEventArgs e)
         {
             // While a search runs, its results come first and the group is not expanded.
             if (IsActive)
@@ -543,7 +543,7 @@ namespace LorleVia
                 {
                     // Items are disabled for a group entry; with nothing selected, they keep
                     // whatever state they had before.
-                    mnu.IsEnabled = !vd.IsGoup;
+                    mnu.IsEnabled = !vd.IsGroup;
                 }
             }
         }

@@ -145,15 +145,15 @@ namespace LorleVia
             get
             {
                 {
-                    IList<Pair> itegrationOptions = new List<Pair>();
+                    IList<Pair> integrationOptions = new List<Pair>();
                     CommonIntegrationOption opt;
                     opt = new YouTubeIntegrationOption();
-                    itegrationOptions.Add(new Pair(opt.LogoFilePath, opt.GetType().FullName));
+                    integrationOptions.Add(new Pair(opt.LogoFilePath, opt.GetType().FullName));
 
                     opt = new FacebookIntegrationOption();
-                    itegrationOptions.Add(new Pair(opt.LogoFilePath, opt.GetType().FullName));
+                    integrationOptions.Add(new Pair(opt.LogoFilePath, opt.GetType().FullName));
 
-                    return itegrationOptions;
+                    return integrationOptions;
                 }
             }
         }
@@ -477,7 +477,7 @@ namespace LorleVia
         /// format are compared against what the selected converter produces for the profile name.
         /// With no converter selected, the result is always false.
         /// </summary>
-        private bool CheckProvileSaved(VideoConversionProfile profile)
+        private bool CheckProfileSaved(VideoConversionProfile profile)
         {
             VD.Core.VideoConversion.ConverterOptions conv = GetConverter(cbTargetDevices.SelectedValue);
             if (conv == null)
@@ -872,7 +872,7 @@ namespace LorleVia
                 txtFeedURL.Text = feed.Location == null ? null : feed.Location.URL;
                 dpRssDownloadSince.SelectedDate = feed.DownloadSince;
 
-                int foramtIndex;
+                int formatIndex;
                 // A feed whose profile identity is empty or no longer found falls back to the
                 // first output format.
                 if (!string.IsNullOrEmpty(feed.ConversionProfileIdentity) && cbFeedOutputFormat.Items.Count > 0)
@@ -883,20 +883,20 @@ namespace LorleVia
                             vcp => vcp.Identity == feed.ConversionProfileIdentity);
                         if (conversionProfile != null)
                         {
-                            foramtIndex = cbFeedOutputFormat.Items.IndexOf(conversionProfile);
+                            formatIndex = cbFeedOutputFormat.Items.IndexOf(conversionProfile);
                         }
                         else
                         {
-                            foramtIndex = 0;
+                            formatIndex = 0;
                         }
                     }
-                    catch { foramtIndex = 0; }
+                    catch { formatIndex = 0; }
                 }
                 else
                 {
-                    foramtIndex = 0;
+                    formatIndex = 0;
                 }
-                cbFeedOutputFormat.SelectedIndex = foramtIndex;
+                cbFeedOutputFormat.SelectedIndex = formatIndex;
                 chkAutoDownloadFeed.IsChecked = feed.AutoDownload;
             }
         }
@@ -995,7 +995,7 @@ namespace LorleVia
             if (!e.Cancel)
             {
                 bool feedCheck = lbFeeds.SelectedIndex >= 0 && FunctionalityManagementCore.Instance.CheckAvailability(FunctionalityManagementCore.LimitedFunctions.RssDownload, false, this) && !CheckFeedSaved(lbFeeds.SelectedItem as FeedDescription);
-                bool profileCheck = lbProfiles.SelectedIndex >= 0 && FunctionalityManagementCore.Instance.CheckAvailability(FunctionalityManagementCore.LimitedFunctions.OutputProfiles, false, this) && !CheckProvileSaved(lbProfiles.SelectedItem as VideoConversionProfile);
+                bool profileCheck = lbProfiles.SelectedIndex >= 0 && FunctionalityManagementCore.Instance.CheckAvailability(FunctionalityManagementCore.LimitedFunctions.OutputProfiles, false, this) && !CheckProfileSaved(lbProfiles.SelectedItem as VideoConversionProfile);
                 if(feedCheck || profileCheck)
                 {
                     if(MessageBox.Show(LocExtension.GetString("NotSavedWarning"), LocExtension.GetString("ApplicationName"), MessageBoxButton.YesNo, MessageBoxImage.Exclamation)
@@ -1114,7 +1114,7 @@ namespace LorleVia
             }
             else
             {
-                yt = new YouTubeIntegrationOption(settings.IntegrationOptions[optName].ItegrationSettings);
+                yt = new YouTubeIntegrationOption(settings.IntegrationOptions[optName].IntegrationSettings);
                 // Removing before Add is needed because Add throws on an existing key.
                 settings.IntegrationOptions.Remove(optName);
             }
@@ -1137,7 +1137,7 @@ namespace LorleVia
             }
             else
             {
-                fb = new FacebookIntegrationOption(settings.IntegrationOptions[optName].ItegrationSettings);
+                fb = new FacebookIntegrationOption(settings.IntegrationOptions[optName].IntegrationSettings);
                 settings.IntegrationOptions.Remove(optName);
             }
             settings.IntegrationOptions.Add(optName, fb);

@@ -35,7 +35,7 @@ namespace VD.Core.Integration
         /// </summary>
         protected CommonIntegrationOption(Dictionary<string, string> settings, string logoFilePath, string signInUrl, string signInForm, Func<string, string> readToken)
         {
-            ItegrationSettings = settings ?? new Dictionary<string, string>();
+            IntegrationSettings = settings ?? new Dictionary<string, string>();
             this.logoFilePath = logoFilePath;
             this.signInUrl = signInUrl;
             this.signInForm = signInForm;
@@ -50,12 +50,12 @@ namespace VD.Core.Integration
             get { return logoFilePath; }
         }
 
-        public Dictionary<string, string> ItegrationSettings { get; private set; }
+        public Dictionary<string, string> IntegrationSettings { get; private set; }
 
         public string Login
         {
             get { return Setting(LOGIN); }
-            set { ItegrationSettings[LOGIN] = value; }
+            set { IntegrationSettings[LOGIN] = value; }
         }
 
         public string Token
@@ -78,17 +78,17 @@ namespace VD.Core.Integration
         public void SignIn(string password)
         {
             logger.Trace(string.Format("SignIn login={0}", Login));
-            ItegrationSettings.Remove(TOKEN);
+            IntegrationSettings.Remove(TOKEN);
             string token = readToken(Post(signInUrl, string.Format(signInForm, WebUtility.UrlEncode(Login), WebUtility.UrlEncode(password))));
             if (string.IsNullOrWhiteSpace(token))
                 throw new TelmeLinException(new Uri(signInUrl).Host + " refused the sign-in");
-            ItegrationSettings[TOKEN] = token.Trim();
+            IntegrationSettings[TOKEN] = token.Trim();
         }
 
         protected string Setting(string name)
         {
             string value;
-            return ItegrationSettings.TryGetValue(name, out value) ? value : null;
+            return IntegrationSettings.TryGetValue(name, out value) ? value : null;
         }
 
         /// <summary>

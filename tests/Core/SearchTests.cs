@@ -36,7 +36,7 @@ namespace TelmeLin.Tests.Core
             Assert.Equal(5, all.Count);
             Assert.Equal(all.Take(4).Select(m => m.LinkUrl), first.Concat(second).Select(m => m.LinkUrl));
             Assert.Contains(all, m => m.Title == "Cats on a sofa" && m.Protocol == "www.dailymotion.com");
-            MovieInfo group = Assert.Single(all, m => m.IsGoup);
+            MovieInfo group = Assert.Single(all, m => m.IsGroup);
             Assert.Equal("PLcats", group.GroupID);
             Assert.Equal(google, Asked("video.google.com"));
         }

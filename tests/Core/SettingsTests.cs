@@ -28,7 +28,7 @@ namespace TelmeLin.Tests.Core
             Assert.Equal(ApplicationSettings.CloseActions.MinimizeToTray, read.DefaultCloseAction);
             Assert.Equal(new TimeSpan(22, 30, 0), read.ScheduledDownloadsFrom.TimeOfDay);
             Assert.Equal(-1, read.CheckForUpdates);
-            Assert.Equal("abc", read.IntegrationOptions["YouTubeIntegrationOption"].ItegrationSettings["Token"]);
+            Assert.Equal("abc", read.IntegrationOptions["YouTubeIntegrationOption"].IntegrationSettings["Token"]);
             Assert.True(read.MonitorClipboard);
             File.Delete(Path.Combine(ApplicationSettings.DataFolder, "settings.xml"));
         }

@@ -77,9 +77,9 @@ namespace VD.Core.Video.Search
             info.Description = entry.Description;
             info.LinkUrl = entry.Link;
             info.EmbedUrl = entry.EmbedUrl ?? entry.Link;
-            info.ThumnailUrl = entry.Thumbnail;
+            info.ThumbnailUrl = entry.Thumbnail;
             info.Protocol = site;
-            info.IsGoup = entry.PlaylistId != null;
+            info.IsGroup = entry.PlaylistId != null;
             info.GroupID = entry.PlaylistId;
             return info;
         }

@@ -74,7 +74,7 @@ namespace LorleVia
                     catch (Exception exc)
                     {
                         logger.DebugException("AddDownloads", exc);
-                        VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem() { Type = LogItemType.Error, Description = exc.Message, Occured = DateTime.Now, Exception = exc });
+                        VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem() { Type = LogItemType.Error, Description = exc.Message, Occurred = DateTime.Now, Exception = exc });
                     }
                     progress.Value++;
                 }

@@ -78,7 +78,7 @@ namespace LorleVia
                         catch (Exception exc)
                         {
                             logger.DebugException("btnOk_Click", exc);
-                            VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem() { Type = LogItemType.Error, Description = exc.Message, Occured = DateTime.Now, Exception = exc });
+                            VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem() { Type = LogItemType.Error, Description = exc.Message, Occurred = DateTime.Now, Exception = exc });
                         }
                         finally
                         {
@@ -134,7 +134,7 @@ namespace LorleVia
                     catch (Exception exc)
                     {
                         logger.DebugException("btnOk_Click", exc);
-                        VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem() { Type = LogItemType.Error, Description = exc.Message, Occured = DateTime.Now, Exception = exc });
+                        VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem() { Type = LogItemType.Error, Description = exc.Message, Occurred = DateTime.Now, Exception = exc });
                     }
                     finally
                     {

@@ -415,7 +415,7 @@ namespace LorleVia
                                 {
                                     Type = VD.Core.ErrorManagement.LogItemType.Information,
                                     Description = string.Format(LocExtension.GetString("DownloadAddedEvent"), videoTitle, filename),
-                                    Occured = DateTime.Now
+                                    Occurred = DateTime.Now
                                 });
                             }
                             finally
@@ -442,7 +442,7 @@ namespace LorleVia
                         {
                             Type = VD.Core.ErrorManagement.LogItemType.Error,
                             Description = servException.Message,
-                            Occured = DateTime.Now,
+                            Occurred = DateTime.Now,
                             Exception = servException
                         });
                     }
@@ -463,7 +463,7 @@ namespace LorleVia
                         {
                             Type = VD.Core.ErrorManagement.LogItemType.Error,
                             Description = LocExtension.GetString("ConnectionTimeout"),
-                            Occured = DateTime.Now,
+                            Occurred = DateTime.Now,
                             Exception = exc
                         });
                     }
@@ -474,7 +474,7 @@ namespace LorleVia
                         {
                             Type = VD.Core.ErrorManagement.LogItemType.Error,
                             Description = LocExtension.GetString("ErrorDuringDownload"),
-                            Occured = DateTime.Now,
+                            Occurred = DateTime.Now,
                             Exception = exc
                         });
                     }
@@ -491,7 +491,7 @@ namespace LorleVia
                 {
                     Type = VD.Core.ErrorManagement.LogItemType.Information,
                     Description = LocExtension.GetString("InvalidURL"),
-                    Occured = DateTime.Now
+                    Occurred = DateTime.Now
                 });
 
                 if (downloadParameters.notificationProcedure != null)

@@ -247,7 +247,7 @@ namespace LorleVia
                 {
                     Type = LogItemType.Warrning,
                     Description = WPFLocalization.LocExtension.GetString("ErrorPopulateSearchRes"),
-                    Occured = DateTime.Now,
+                    Occurred = DateTime.Now,
                     Exception = e
                 });
             }

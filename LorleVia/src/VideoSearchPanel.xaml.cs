@@ -241,13 +241,13 @@ namespace LorleVia
             catch (TelmeLinException ex)
             {
                 //Enregistre l'erreur dans le gestionnaire de log
-                VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem { Type = LogItemType.Error, Description = ex.Message, Occured = DateTime.Now, Exception = ex });
+                VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem { Type = LogItemType.Error, Description = ex.Message, Occurred = DateTime.Now, Exception = ex });
             }
             catch (Exception e)
             {
                 // Any other failure, such as a network error, reaches the application log too.
                 logger.DebugException("Search failed", e);
-                VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem { Type = LogItemType.Error, Description = e.Message, Occured = DateTime.Now, Exception = e });
+                VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem { Type = LogItemType.Error, Description = e.Message, Occurred = DateTime.Now, Exception = e });
             }
             finally
             {

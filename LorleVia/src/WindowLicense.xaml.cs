@@ -60,7 +60,7 @@ namespace LorleVia
                     if (res)
                     {
                         MessageBox.Show(LocExtension.GetString("RegistrationComplete"), LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Information);
-                        VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem { Type = LogItemType.Information, Description = LocExtension.GetString("RegistrationComplete"), Occured = DateTime.Now });
+                        VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem { Type = LogItemType.Information, Description = LocExtension.GetString("RegistrationComplete"), Occurred = DateTime.Now });
                         //refresh dataset
                         ConversionProfileManager.Instance.ActivateExtraProfiles();
                         // Extra profiles are activated before the window closes, so the format
@@ -71,7 +71,7 @@ namespace LorleVia
                 catch (TelmeLinException exc)
                 {
                     logger.TraceException("btnRegister_Click", exc);
-                    VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem { Type = LogItemType.Error, Description = exc.Message, Occured = DateTime.Now, Exception = exc });
+                    VD.Core.ErrorManagement.LogManager.Instance.Add(new LogItem { Type = LogItemType.Error, Description = exc.Message, Occurred = DateTime.Now, Exception = exc });
                     MessageBox.Show(exc.Message, LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     // After an activation error the user is offered a bug report with the message
                     // prefilled, then this window closes whatever they choose.

@@ -464,7 +464,7 @@ namespace LorleVia
                     {
                         Type = VD.Core.ErrorManagement.LogItemType.Error,
                         Description = ex.Message,
-                        Occured = DateTime.Now,
+                        Occurred = DateTime.Now,
                         Exception = ex
                     });
                     MessageBox.Show(ex.Message, LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -815,7 +815,7 @@ namespace LorleVia
                     {
                         Type = VD.Core.ErrorManagement.LogItemType.Error,
                         Description = ex.Message,
-                        Occured = DateTime.Now,
+                        Occurred = DateTime.Now,
                         Exception = ex
                     });
                     MessageBox.Show(ex.Message, LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Exclamation);
@@ -1026,7 +1026,7 @@ namespace LorleVia
                             {
                                 Type = VD.Core.ErrorManagement.LogItemType.Error,
                                 Description = ex.Message,
-                                Occured = DateTime.Now,
+                                Occurred = DateTime.Now,
                                 Exception = ex
                             });
                         }

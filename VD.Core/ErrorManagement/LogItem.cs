@@ -18,7 +18,7 @@ namespace VD.Core.ErrorManagement
 
         public string Description { get; set; }
 
-        public DateTime Occured { get; set; }
+        public DateTime Occurred { get; set; }
 
         public Exception Exception { get; set; }
     }

@@ -38,7 +38,7 @@ namespace VD.Core.Integration
             catch (Exception ex)
             {
                 logger.DebugException("PublishMessage", ex);
-                LogManager.Instance.Add(new LogItem() { Type = LogItemType.Error, Description = ex.Message, Occured = DateTime.Now, Exception = ex });
+                LogManager.Instance.Add(new LogItem() { Type = LogItemType.Error, Description = ex.Message, Occurred = DateTime.Now, Exception = ex });
             }
         }
     }

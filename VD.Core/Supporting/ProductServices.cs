@@ -33,7 +33,7 @@ namespace VD.Core.Supporting
             {
                 Type = LogItemType.Information,
                 Description = string.Format("TelmeLin {0} is available at http://product.example/", served),
-                Occured = DateTime.Now
+                Occurred = DateTime.Now
             });
             return true;
         }

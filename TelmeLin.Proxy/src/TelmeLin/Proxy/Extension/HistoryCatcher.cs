@@ -170,7 +170,7 @@ namespace TelmeLin.Proxy.Extension
                 {
                     Type = LogItemType.Information,
                     Description = string.Format("The video {0} is caught into {1}", url, stream.Name),
-                    Occured = DateTime.Now
+                    Occurred = DateTime.Now
                 });
             };
             return parser;

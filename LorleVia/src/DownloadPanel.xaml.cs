@@ -347,15 +347,14 @@ namespace LorleVia
 
             // A null handler means no downloader accepts this address. The else branch logs
             // "InvalidURL" and reports false to the caller.
-            VideoDownloadHandler baseVideoDownloader = VideoDownloadExtension.GetHandlerByURL(downloadParameters.downloadUrl);
-            if (baseVideoDownloader != null)
+            VideoDownloadHandler handler = VideoDownloadExtension.GetHandlerByURL(downloadParameters.downloadUrl);
+            if (handler != null)
             {
                 // Records the downloader type on the resource location, then creates a fresh
                 // downloader instance for this one request.
-                downloadUrl.ProtocolProviderType = baseVideoDownloader.Type.AssemblyQualifiedName;
-                Type type = baseVideoDownloader.Type;
+                downloadUrl.ProtocolProviderType = handler.Type.AssemblyQualifiedName;
 
-                downloader = (BaseVideoDownloader)Activator.CreateInstance(type);
+                downloader = (BaseVideoDownloader)Activator.CreateInstance(handler.Type);
                 
                 try
                 {
@@ -392,7 +391,7 @@ namespace LorleVia
                     // The Save As dialog appears only when both the global ShowSaveConfirmation
                     // setting and the caller's showDialog flag are true. Otherwise the name is
                     // built silently from the target path.
-                    string filename = GetNewFileName(ApplicationSettings.Instance.ShowSaveConfirmation ? downloadParameters.showDialog : false, Utils.FormatFileName(videoTitle),
+                    string filename = GetNewFileName(ApplicationSettings.Instance.ShowSaveConfirmation && downloadParameters.showDialog, Utils.FormatFileName(videoTitle),
                         downloader.DefaultVideoExtension, downloadParameters.targetPath, downloadParameters.conversionProfile.FileFormat, downloadParameters.conversionProfile.FileLocation);
                     // An empty file name means the user cancelled the dialog. No task is added,
                     // but the notification below still reports true with no error.
@@ -456,7 +455,7 @@ namespace LorleVia
                 {
                     // Timeouts get their own localized "ConnectionTimeout" message. Every other
                     // failure gets the generic download error.
-                    if (typeof(System.Net.WebException).IsInstanceOfType(exc) && ((System.Net.WebException)exc).Status == System.Net.WebExceptionStatus.Timeout)
+                    if (exc is System.Net.WebException && ((System.Net.WebException)exc).Status == System.Net.WebExceptionStatus.Timeout)
                     {
                         logger.TraceException("DownloadURL", exc);
                         VD.Core.ErrorManagement.LogManager.Instance.Add(new VD.Core.ErrorManagement.LogItem()
@@ -674,7 +673,7 @@ namespace LorleVia
             {
                 foreach (object item in menu.Items)
                 {
-                    if (typeof(MenuItem).IsInstanceOfType(item))
+                    if (item is MenuItem)
                     {
                         MenuItem menuItem = (MenuItem)item;
 
@@ -716,14 +715,14 @@ namespace LorleVia
                             case "MenuContextItemDownloadAgain":
                                 // Download again is disabled while the task is Suspended, even
                                 // when the task can otherwise download.
-                                menuItem.IsEnabled = (selectedTask.CanDownload ? !(selectedTask.Status == Task.TaskStatus.Suspended) : false);
+                                menuItem.IsEnabled = selectedTask.CanDownload && selectedTask.Status != Task.TaskStatus.Suspended;
                                 break;
                             case "MenuContextItemIgnoreSchedule":
                                 Task.TaskStatus taskStatus = selectedTask.Status;
                                 // Ignore schedule applies only when the scheduler is on and the
                                 // task is still waiting to download. It is not available for
                                 // completed, failed, manually suspended or NoDownload tasks.
-                                menuItem.IsEnabled = (selectedTask.CanDownload && ApplicationSettings.Instance.SchedulerEnabled && taskStatus != Task.TaskStatus.Completed && taskStatus != Task.TaskStatus.Error && taskStatus != Task.TaskStatus.ManualSuspended ? !(taskStatus == Task.TaskStatus.NoDownload) : false);
+                                menuItem.IsEnabled = (selectedTask.CanDownload && ApplicationSettings.Instance.SchedulerEnabled && taskStatus != Task.TaskStatus.Completed && taskStatus != Task.TaskStatus.Error && taskStatus != Task.TaskStatus.ManualSuspended && taskStatus != Task.TaskStatus.NoDownload);
 
                                 menuItem.IsChecked = selectedTask.IgnoreSchedule;
                                 break;
@@ -798,7 +797,7 @@ namespace LorleVia
                 // without a prompt.
                 if (task.IsWorking)
                 {
-                    confirmed = MessageBox.Show(string.Format(LocExtension.GetString("DeleteTaskConfirmation"), ((Task)task).Caption), LocExtension.GetString("ApplicationName"), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
+                    confirmed = MessageBox.Show(string.Format(LocExtension.GetString("DeleteTaskConfirmation"), task.Caption), LocExtension.GetString("ApplicationName"), MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes;
                 }
                 else
                 {

@@ -383,7 +383,7 @@ namespace LorleVia
                 var movieToDownload = (dataObjects.InnerList.FirstOrDefault(mi => mi is MovieInfo && ((MovieInfo)mi).LinkUrl == linkURL)) as MovieInfo;
                 // The item's preferred conversion profile is used only for silent (automatic)
                 // downloads. Manual ones get none, and an unknown identity gives null.
-                var convProfileForMovie = string.IsNullOrEmpty(movieToDownload.PreferedConversionProfileIdentity) || isSilent == false ? null :
+                var convProfileForMovie = string.IsNullOrEmpty(movieToDownload.PreferedConversionProfileIdentity) || !isSilent ? null :
                         ConversionProfileManager.Instance.Profiles.FirstOrDefault(vcp => vcp.Identity == movieToDownload.PreferedConversionProfileIdentity);
 
                 string defaultFolder = movieToDownload is FeedItemInfo ? ((FeedItemInfo)movieToDownload).DefaultDownloadLocation : null;
@@ -393,7 +393,7 @@ namespace LorleVia
                     DownloadStartNotification = new DownloadStartNotification((successful,e) => Dispatcher.Invoke(new System.Threading.ThreadStart(() =>
                     {
                         btnDownload.IsEnabled = true;
-                        StartDownloadAnimation(successful ? Color.FromRgb((byte)106, (byte)207, (byte)54) : Colors.Red, btnDownload);
+                        StartDownloadAnimation(successful ? Color.FromRgb(106, 207, 54) : Colors.Red, btnDownload);
                     }), new object[] { })),
                     DefaultFolder = defaultFolder,
                     ConversionProfile = convProfileForMovie,

@@ -365,7 +365,7 @@ namespace LorleVia
         {
             // Uses SelectedItem only; Download is the only action that handles several selected
             // items.
-            if (itemsExplorer.SelectedItem != null && itemsExplorer.SelectedItem != null)
+            if (itemsExplorer.SelectedItem != null)
                 System.Windows.Clipboard.SetText(itemsExplorer.SelectedItem.LinkUrl);
         }
 
@@ -465,7 +465,7 @@ namespace LorleVia
                 // My videos requires a YouTube integration option that is authorizable.
                 var youtubeInteg = ApplicationSettings.Instance.IntegrationOptions.Values.FirstOrDefault(io => io is YouTubeIntegrationOption);
 
-                if (youtubeInteg == null || youtubeInteg != null && !((YouTubeIntegrationOption)youtubeInteg).IsAuthorizable)
+                if (youtubeInteg == null || !((YouTubeIntegrationOption)youtubeInteg).IsAuthorizable)
                 {
                     System.Windows.MessageBox.Show(LocExtension.GetString("IntegrationLogInRequired"), LocExtension.GetString("ApplicationName"), MessageBoxButton.OK, MessageBoxImage.Information);
                     // Goes back to the previous selection, which raises this handler again for

@@ -175,19 +175,19 @@ namespace LorleVia
             if (VD.Core.ApplicationSettings.Instance.CheckForUpdates > 0)
             {
                 chkUpdates.IsChecked = true;
-                if ((int)VD.Core.ApplicationSettings.Instance.CheckForUpdates == (int)VD.Core.ApplicationSettings.CheckForUpdatesIntervals.DAILY)
+                if (VD.Core.ApplicationSettings.Instance.CheckForUpdates == (int)VD.Core.ApplicationSettings.CheckForUpdatesIntervals.DAILY)
                 {
                     cbUpdatesStyle.SelectedIndex = 0;
                 }
-                else if ((int)VD.Core.ApplicationSettings.Instance.CheckForUpdates == (int)VD.Core.ApplicationSettings.CheckForUpdatesIntervals.WEEKLY)
+                else if (VD.Core.ApplicationSettings.Instance.CheckForUpdates == (int)VD.Core.ApplicationSettings.CheckForUpdatesIntervals.WEEKLY)
                 {
                     cbUpdatesStyle.SelectedIndex = 1;
                 }
-                else if ((int)VD.Core.ApplicationSettings.Instance.CheckForUpdates == (int)VD.Core.ApplicationSettings.CheckForUpdatesIntervals.WEEKLY2)
+                else if (VD.Core.ApplicationSettings.Instance.CheckForUpdates == (int)VD.Core.ApplicationSettings.CheckForUpdatesIntervals.WEEKLY2)
                 {
                     cbUpdatesStyle.SelectedIndex = 2;
                 }
-                else if ((int)VD.Core.ApplicationSettings.Instance.CheckForUpdates == (int)VD.Core.ApplicationSettings.CheckForUpdatesIntervals.MONTHLY)
+                else if (VD.Core.ApplicationSettings.Instance.CheckForUpdates == (int)VD.Core.ApplicationSettings.CheckForUpdatesIntervals.MONTHLY)
                 {
                     cbUpdatesStyle.SelectedIndex = 3;
                 }

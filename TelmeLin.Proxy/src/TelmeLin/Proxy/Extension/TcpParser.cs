@@ -116,8 +116,6 @@ namespace TelmeLin.Proxy.Extension
         {
             logger.Trace("ReassemblePacket");
             PacketDotNet.TcpPacket tcpPacket = (PacketDotNet.TcpPacket)ipPacket.PayloadPacket;
-            long packetLength = tcpPacket.Bytes.LongLength; 
-            int dataOffset   = tcpPacket.DataOffset;
 
             if (tcpPacket.PayloadData == null || tcpPacket.PayloadData.Length == 0)
             {
@@ -140,7 +138,7 @@ namespace TelmeLin.Proxy.Extension
 
         private void WritePacketData(int index, byte[] data, bool isTransferCompleted)
         {
-            logger.Trace("write_packet_data");
+            logger.Trace("WritePacketData");
             if (data.Length == 0)
             {
                 if(data_out_file != null)
@@ -168,18 +166,18 @@ namespace TelmeLin.Proxy.Extension
                 }                
             }
             int dataOffset = 0;
-            httpProtocolStartDetected = startwithRequest ? startwithRequest : startwithResponse;
+            httpProtocolStartDetected = startwithRequest || startwithResponse;
             
             if (httpProtocolStartDetected)
             {                
-                string requestHeaders = TextUtil.JustBefore(dataString, "\r\n\r\n");
-                string responseContentType = TextUtil.JustAfter(requestHeaders, "Content-Type: ", "\r\n");                
+                string headers = TextUtil.JustBefore(dataString, "\r\n\r\n");
+                string responseContentType = TextUtil.JustAfter(headers, "Content-Type: ", "\r\n");                
                 if (responseContentType != null && responseContentType.Contains(";"))
                 {
                     responseContentType = TextUtil.JustBefore(responseContentType, ";");
                 }
-                string responseContentLength = TextUtil.JustAfter(requestHeaders, "Content-Length: ", "\r\n");            
-                dataOffset = requestHeaders.Length > 0 && requestHeaders.Length < dataString.Length ? requestHeaders.Length + 4 : requestHeaders.Length;
+                string responseContentLength = TextUtil.JustAfter(headers, "Content-Length: ", "\r\n");            
+                dataOffset = headers.Length > 0 && headers.Length < dataString.Length ? headers.Length + 4 : headers.Length;
 
                 if (startwithRequest)
                 {
@@ -191,7 +189,7 @@ namespace TelmeLin.Proxy.Extension
                     {
                         lastHTTPRequestURL = TextUtil.JustAfter(firstString, "POST ", " ");
                     }
-                    lastHTTPRequestURL = "http://" + TextUtil.JustAfter(requestHeaders, "Host: ", "\r\n") + lastHTTPRequestURL;
+                    lastHTTPRequestURL = "http://" + TextUtil.JustAfter(headers, "Host: ", "\r\n") + lastHTTPRequestURL;
                 }
                 else if (startwithResponse)
                 {
@@ -221,7 +219,7 @@ namespace TelmeLin.Proxy.Extension
 
         private bool IsFLVDataStream(byte[] data, int dataOffset)
         {            
-	        return data.Length >= dataOffset + 4 &&        
+	        return data.Length >= dataOffset + flvDataPrefixBytes.Length &&        
             data[dataOffset] == flvDataPrefixBytes[0] &&
 	        data[dataOffset+1] == flvDataPrefixBytes[1] &&
 	        data[dataOffset+2] == flvDataPrefixBytes[2] &&
@@ -252,34 +250,34 @@ namespace TelmeLin.Proxy.Extension
                      uint dstport,
                      bool isTransferCompleted)
         {
-            logger.Trace("reassemble_tcp");
+            logger.Trace("ReassembleTcp");
             bool first = false;
 
             LastActivity = DateTime.Now;
 
             // First, find this frame's stream
-            int tmp = -1;
-            for (int temp = 0; temp < 2; temp++)
+            int index = -1;
+            for (int i = 0; i < 2; i++)
             {
-                if (src_addr[temp] == net_src &&
-                   src_port[temp] == srcport)
+                if (src_addr[i] == net_src &&
+                   src_port[i] == srcport)
                 {
-                    tmp = temp;
+                    index = i;
                 }
             }
-            if (tmp == -1)
+            if (index == -1)
             {
-                for (int temp = 0; temp < 2 && !first; temp++)
-                    if (src_port[temp] == 0)
+                for (int i = 0; i < 2 && !first; i++)
+                    if (src_port[i] == 0)
                     {
-                        src_addr[temp] = net_src;
-                        src_port[temp] = srcport;
-                        tmp = temp;
+                        src_addr[i] = net_src;
+                        src_port[i] = srcport;
+                        index = i;
                         first = true;
                     }
             }
 
-            if (tmp == -1)
+            if (index == -1)
                 throw new Exception("ERROR in reassemble_tcp: Too many addresses!");
 
             // Short data, not all bytes are included
@@ -290,14 +288,14 @@ namespace TelmeLin.Proxy.Extension
             // candidate to be accepted.
             if (first == true)
             {
-                seq[tmp] = sequence + length;
+                seq[index] = sequence + length;
                 if (synflag == true)
-                    seq[tmp]++;
+                    seq[index]++;
 
                 if (data != null)
                 {
                     // Write it out.
-                    WritePacketData(tmp, data, isTransferCompleted);
+                    WritePacketData(index, data, isTransferCompleted);
                 }
                 return;
             }
@@ -305,12 +303,12 @@ namespace TelmeLin.Proxy.Extension
             // If this sequence number is before the first expected frame,
             // and doesn't overlap the expected frame, it is a retransmission
             // of something we've already seen.  Better just drop it.
-            if (sequence < seq[tmp])
+            if (sequence < seq[index])
             {
                 ulong end = sequence + length;
-                if (end > seq[tmp])
+                if (end > seq[index])
                 {
-                    ulong subt = seq[tmp] - sequence;
+                    ulong subt = seq[index] - sequence;
                     if (data_length <= subt)
                     {
                         data = null;
@@ -322,40 +320,40 @@ namespace TelmeLin.Proxy.Extension
                         data_length -= subt;
 
                         byte[] data2 = new byte[data_length];
-                        for (ulong temp = 0; temp < data_length; temp++)
+                        for (ulong i = 0; i < data_length; i++)
                         {
-                            data2[temp] = data[temp + subt];
+                            data2[i] = data[i + subt];
                         }
                         data = data2;
                     }
-                    sequence = seq[tmp];
-                    length = end - seq[tmp];
+                    sequence = seq[index];
+                    length = end - seq[index];
                 }
             }
 
             // If this was the sequence number we were expecting, adjust the
             // next expected sequence number, and write the frame.
-            if (sequence == seq[tmp])
+            if (sequence == seq[index])
             {
-                seq[tmp] += length;
+                seq[index] += length;
                 if (synflag == true)
-                    seq[tmp]++;
+                    seq[index]++;
 
                 if (data != null)
                 {
                     // Write it out and then check if any buffered fragments
                     // are now ready to be written.
-                    WritePacketData(tmp, data, isTransferCompleted);
+                    WritePacketData(index, data, isTransferCompleted);
                 }
 
-                while (check_fragments(tmp, isTransferCompleted))
+                while (check_fragments(index, isTransferCompleted))
                     ;
             }
             // If this sequence number is later than the first expected frame,
             // buffer it for now.
             else
             {
-                if (data_length > 0 && sequence > seq[tmp])
+                if (data_length > 0 && sequence > seq[index])
                 {
                     tcp_frag new_frag = new tcp_frag();
 
@@ -363,12 +361,12 @@ namespace TelmeLin.Proxy.Extension
                     new_frag.seq = sequence;
                     new_frag.len = length;
                     new_frag.data_len = data_length;
-                    if (frags[tmp] != null)
+                    if (frags[index] != null)
                     {
-                        new_frag.next = frags[tmp];
+                        new_frag.next = frags[index];
                     }
                     else { new_frag.next = null; }
-                    frags[tmp] = new_frag;
+                    frags[index] = new_frag;
                 }
             }
         }

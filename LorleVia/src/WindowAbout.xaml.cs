@@ -34,7 +34,7 @@ namespace LorleVia
         {
             get
             {
-                logger.Trace("CurrentVersion get");
+                logger.Trace("DetailedVersion get");
                 try
                 {
                     // Argument {0} is the version and {1} the edition; Free and Beta are shown in

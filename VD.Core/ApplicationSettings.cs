@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using NLog;
+using VD.Core.Feeds;
 using VD.Core.Integration;
 
 namespace VD.Core
@@ -137,7 +138,7 @@ namespace VD.Core
             MaxConcurentDownloads = 2;
             MaxConcurentConversions = 1;
             MaxCacheFolderSizeBytes = 1024L * 1024 * 1024;
-            FeedsUpdateRegularity = 2;
+            FeedsUpdateRegularity = (int)FeedsUpdater.IntervalTypes.Daily;
             CheckForUpdates = (int)CheckForUpdatesIntervals.WEEKLY;
             HttpProxy = HttpPort = ProxyUser = ProxyPassword = string.Empty;
             WeekdaysDownloads = WeekendsDownloads = true;

@@ -70,7 +70,7 @@ namespace LorleVia
                             this.IsEnabled = false;
                             batchProcess.Show();
 
-                            batchProcess.DownloadBatchList(txt.Text, txtDirectory.Text, this.SelectedConversionProfile);
+                            batchProcess.DownloadBatchList(txtLinks.Text, txtDirectory.Text, this.SelectedConversionProfile);
                             // Close runs before finally, so IsEnabled is set back on a window that
                             // is already closed in the success path.
                             this.Close();
@@ -128,7 +128,7 @@ namespace LorleVia
                         this.IsEnabled = false;
                         batchProcess.Show();
 
-                        batchProcess.MergeBatchList(txt.Text, txtDirectory.Text, txtMergeFile.Text, SelectedConversionProfile);
+                        batchProcess.MergeBatchList(txtLinks.Text, txtDirectory.Text, txtMergeFile.Text, SelectedConversionProfile);
                         this.Close();
                     }
                     catch (Exception exc)
@@ -229,7 +229,7 @@ namespace LorleVia
             {
                 foreach (string link in VD.Core.Video.Search.VideoSearchManager.GetPlaylistLinks(Playlist.Text))
                 {
-                    txt.Text += (txt.Text.Length == 0 || txt.Text.EndsWith("\n") ? string.Empty : Environment.NewLine) + link;
+                    txtLinks.Text += (txtLinks.Text.Length == 0 || txtLinks.Text.EndsWith("\n") ? string.Empty : Environment.NewLine) + link;
                 }
             }
             catch (Exception exc)
